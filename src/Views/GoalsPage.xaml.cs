@@ -1,0 +1,18 @@
+using System.Windows;
+using ProductivityTimesheetApp.ViewModels;
+using ProductivityTimesheetApp.Models;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using Wpf.Ui.Controls;
+
+namespace ProductivityTimesheetApp.Views;
+
+/// <summary>
+/// Records which editor button closed the goal editor; None means neither Save nor Delete.
+/// </summary>
+public enum GoalEditorAction
+{
+    None,
+    Save,
+    Delete
+}
