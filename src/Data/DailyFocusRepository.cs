@@ -229,7 +229,7 @@ public sealed class DailyFocusRepository : IDailyFocusRepository
     /// The bounds are not cut to whole days and not checked for order here. If the end is before
     /// the start, the result is simply (0, 0).
     /// </summary>
-    public async Task<(int TotalCount, int CompletedCount)> GetBig3SummaryAsync(DateTime startDate, DateTime endDate)
+    public async Task<(int Completed, int Total)> GetBig3SummaryAsync(DateTime startDate, DateTime endDate)
     {
         await InitializeAsync();
 
@@ -252,7 +252,7 @@ public sealed class DailyFocusRepository : IDailyFocusRepository
 
         await using var reader = await command.ExecuteReaderAsync();
         return await reader.ReadAsync()
-            ? (reader.GetInt32(0), reader.GetInt32(1))
+            ? (reader.GetInt32(1), reader.GetInt32(0))
             : (0, 0);
     }
 

@@ -125,7 +125,7 @@ public sealed class TimesheetRepository : ITimesheetRepository
         return slotsByStart.Values.OrderBy(slot => slot.StartTime).ToList();
     }
 
-    public async Task<IReadOnlyList<(string Value, int UsageCount)>> GetActivitySuggestionsAsync()
+    public async Task<IReadOnlyList<(string ActivityName, int UsageCount)>> GetActivitySuggestionsAsync()
     {
         await InitializeAsync();
 

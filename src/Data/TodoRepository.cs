@@ -299,6 +299,15 @@ VALUES
         return Convert.ToInt64(count) > 0;
     }
 
+    /// <summary>
+    /// Appends the item at the end of the target group.
+    /// </summary>
+    public Task MoveAsync(TodoItem item, DateTime? targetDate)
+        => MoveAsync(item, targetDate, null, false);
+
+    public Task MoveAsync(TodoItem item, DateTime? targetDate, string? targetListKey)
+        => MoveAsync(item, targetDate, targetListKey, null, false);
+
     public Task MoveAsync(TodoItem item, DateTime? targetDate, long? targetItemId, bool insertAfter)
         => MoveAsync(item, targetDate, targetDate is null ? item.ListKey : null, targetItemId, insertAfter);
 

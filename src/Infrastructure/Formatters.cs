@@ -57,6 +57,77 @@ public sealed class RelayCommand : System.Windows.Input.ICommand
     public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
 }
 
+/// <summary>
+/// Runs an asynchronous action; while it runs the command cannot execute again.
+/// </summary>
+public sealed class AsyncRelayCommand : ICommand
+{
+    private readonly Func<Task> _execute;
+    private readonly Func<bool>? _canExecute;
+    private bool _isExecuting;
+
+    public AsyncRelayCommand(Func<Task> execute, Func<bool>? canExecute = null)
+    {
+        _execute = execute;
+        _canExecute = canExecute;
+    }
+
+    public event EventHandler? CanExecuteChanged;
+
+    public bool CanExecute(object? parameter) => !_isExecuting && (_canExecute?.Invoke() ?? true);
+
+    public async void Execute(object? parameter)
+    {
+        if (!CanExecute(parameter))
+            return;
+        _isExecuting = true;
+        RaiseCanExecuteChanged();
+        try
+        {
+            await _execute();
+        }
+        finally
+        {
+            _isExecuting = false;
+            RaiseCanExecuteChanged();
+        }
+    }
+
+    public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+}
+
+/// <summary>
+/// Display formats for dates, in the invariant culture so every locale shows the same text.
+/// </summary>
+public static class DateFormats
+{
+    /// <summary>
+    /// "05/03/2025": the same dd/MM/yyyy form the date pickers parse first.
+    /// </summary>
+    public static string Day(DateTime date) => date.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
+
+    /// <summary>
+    /// The seven days from the given week start, e.g. "03 – 09 Mar 2025".
+    /// </summary>
+    public static string Week(DateTime weekStart) => Range(weekStart, weekStart.AddDays(6));
+
+    public static string Month(DateTime date) => date.ToString("MMMM yyyy", CultureInfo.InvariantCulture);
+
+    public static string WeekNumber(DateTime date) => ProductivityTimesheetApp.Services.CalendarWeekService.Format(date);
+
+    public static string Quarter(DateTime date) => $"Q{(date.Month - 1) / 3 + 1} {date.Year}";
+
+    /// <summary>
+    /// Shows a shared month and year once: "29 Dec 2025 – 04 Jan 2026", "28 Feb – 06 Mar 2025",
+    /// "03 – 09 Mar 2025".
+    /// </summary>
+    public static string Range(DateTime start, DateTime end)
+    {
+        var startFormat = start.Year != end.Year ? "dd MMM yyyy" : start.Month != end.Month ? "dd MMM" : "dd";
+        return $"{start.ToString(startFormat, CultureInfo.InvariantCulture)} – {end.ToString("dd MMM yyyy", CultureInfo.InvariantCulture)}";
+    }
+}
+
 public static class SlotTime
 {
     public const string DateFormat = "yyyy-MM-dd";

@@ -655,6 +655,21 @@ public sealed partial class AppSettingsService
             string.Equals(option, value?.Trim(), StringComparison.OrdinalIgnoreCase))
         ?? fallback;
 
+    /// <summary>
+    /// Keeps the allowed ids in their own spelling, once each and at most maxCount of them. A
+    /// selection that was never stored gets the first maxCount allowed ids.
+    /// </summary>
+    public static List<string> NormalizeStatsSelection(
+        List<string>? selection,
+        IReadOnlyList<string> allowedValues,
+        int maxCount) =>
+        (selection ?? allowedValues.AsEnumerable())
+            .Select(value => NormalizeOption(value, allowedValues, string.Empty))
+            .Where(value => value.Length > 0)
+            .Distinct(StringComparer.Ordinal)
+            .Take(maxCount)
+            .ToList();
+
     private static string GetSettingsPath() =>
         Path.Combine(DemoMode.DataDirectory, "settings.json");
 

@@ -13,6 +13,10 @@ public sealed record BackupDatabaseInfo(int SchemaVersion, int TableCount, int P
 /// Per-file entry recording length and SHA-256 so a backup can be checked before restore.
 /// </summary>
 public sealed record BackupFileManifest(string Name, long Length, string Sha256);
+/// <summary>
+/// Written into every backup: what the database copy held and each file the backup carries.
+/// </summary>
+public sealed record BackupManifest(BackupDatabaseInfo Database, IReadOnlyList<BackupFileManifest> Files);
 public sealed record BackupCreationResult(string BackupPath);
 public sealed record BackupValidationResult(string BackupPath, BackupManifest Manifest);
 /// <summary>

@@ -1,7 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
-using Wpf.Ui.Controls;
-
 namespace ProductivityTimesheetApp.Services;
 
 public interface IFileDialogService

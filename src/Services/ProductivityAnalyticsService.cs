@@ -1,6 +1,4 @@
-using System.Windows;
 using ProductivityTimesheetApp.Models;
-using Wpf.Ui.Controls;
 
 namespace ProductivityTimesheetApp.Services;
 

@@ -50,6 +50,12 @@ public static class StatsService
         };
     }
 
+    /// <summary>
+    /// Cards for the known ids in the given order, at most max of them; unknown ids are skipped.
+    /// </summary>
+    public static IEnumerable<StatCard> Cards(IEnumerable<string>? ids, StatsSnapshot stats, int max = int.MaxValue) =>
+        (ids ?? []).Where(KpiIds.Contains).Take(max).Select(id => Card(id, stats));
+
     public static StatSection Section(string id, StatsSnapshot stats) => id switch
     {
         PlanSection => new StatSection(id, "Planned vs Actual", BuildPlanActualRows(stats)),

@@ -5,6 +5,14 @@ using System.Linq;
 
 namespace ProductivityTimesheetApp.Services;
 
+/// <summary>
+/// The dates a sync covers, both ends included.
+/// </summary>
+public sealed record TweekSyncRange(DateTime From, DateTime To)
+{
+    public bool Contains(DateTime date) => date.Date >= From.Date && date.Date <= To.Date;
+}
+
 public static class TweekSyncRangeService
 {
     public const string CustomDateMode = "Custom date";

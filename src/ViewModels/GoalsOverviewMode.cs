@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using ProductivityTimesheetApp.Models;
 using ProductivityTimesheetApp.Services;
-using Wpf.Ui.Controls;
 
 
 namespace ProductivityTimesheetApp.ViewModels;

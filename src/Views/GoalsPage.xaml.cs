@@ -3,7 +3,6 @@ using ProductivityTimesheetApp.ViewModels;
 using ProductivityTimesheetApp.Models;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using Wpf.Ui.Controls;
 
 namespace ProductivityTimesheetApp.Views;
 

@@ -78,7 +78,7 @@ public partial class WeeklyGoalsView : UserControl
         e.Handled = true;
         if (string.IsNullOrWhiteSpace(editor.Text)) return;
         // Keep the editor open for the next item.
-        if (await viewModel.AddMatrixGoalAsync(cell.Horizon, cell.CategoryId, editor.Text))
+        if (await viewModel.AddMatrixGoalAsync(cell.Horizon, cell.CategoryId, editor.Text, string.Empty))
         {
             // This runs at Loaded priority so the cell has been rebuilt after the add. The editor
             // is looked up again by horizon and category instead of reusing the sender, then
