@@ -103,7 +103,7 @@ public sealed class CsvTimesheetService
         builder.AppendLine();
     }
 
-    private static string Escape(string value)
+    internal static string Escape(string value)
     {
         // Quoting is added only when a value holds a comma, quote or line break; inner quotes are
         // doubled.
@@ -117,7 +117,7 @@ public sealed class CsvTimesheetService
     /// Prefixes an apostrophe to values starting with = + - @ tab or CR so spreadsheets treat them
     /// as text, not formulas. Import does not strip it, so a round trip keeps the apostrophe.
     /// </summary>
-    private static string SanitizeForCsvExport(string value)
+    internal static string SanitizeForCsvExport(string value)
     {
         if (string.IsNullOrEmpty(value))
             return value;
