@@ -74,6 +74,12 @@ public partial class TodoView : UserControl
         await RunAsync(Model.MoveYesterdayUnfinishedToTodayAsync);
     }
 
+    private async void Undo_Click(object sender, RoutedEventArgs e)
+    {
+        if (Model == null) return;
+        await RunAsync(Model.UndoAsync);
+    }
+
     private async void AddProjectList_Click(object sender, RoutedEventArgs e)
     {
         if (Model == null) return;
