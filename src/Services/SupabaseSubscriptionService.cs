@@ -109,12 +109,12 @@ public sealed class SupabaseSubscriptionService
             string.Equals(status?.Trim(), "trialing", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static string GetSupabaseUrl()
+    internal static string GetSupabaseUrl()
     {
         return GetAssemblyMetadata("SupabaseUrl", DefaultSupabaseUrl).TrimEnd('/');
     }
 
-    private static string GetSupabaseAnonKey()
+    internal static string GetSupabaseAnonKey()
     {
         return GetAssemblyMetadata("SupabaseAnonKey", DefaultSupabaseAnonKey);
     }

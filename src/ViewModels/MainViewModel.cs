@@ -196,6 +196,17 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     public bool HasAllDayEvents => AllDayEvents.Count > 0;
 
+    /// <summary>
+    /// Which optional timesheet columns the settings show; raised again by ReloadSettings.
+    /// </summary>
+    public bool TimesheetShowProject => _settingsService.Current.TimesheetShowProject;
+
+    public bool TimesheetShowCategory => _settingsService.Current.TimesheetShowCategory;
+
+    public bool TimesheetShowEnergyLevel => _settingsService.Current.TimesheetShowEnergyLevel;
+
+    public bool TimesheetShowStatus => _settingsService.Current.TimesheetShowStatus;
+
     public DateTime? SelectedDate
     {
         get => _selectedDate;
@@ -452,6 +463,10 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         RefreshProjectOptions();
         ApplyOutlookSyncInterval();
         EnableAutomaticOutlookSync = _settingsService.Current.OutlookSyncEnabled;
+        OnPropertyChanged(nameof(TimesheetShowProject));
+        OnPropertyChanged(nameof(TimesheetShowCategory));
+        OnPropertyChanged(nameof(TimesheetShowEnergyLevel));
+        OnPropertyChanged(nameof(TimesheetShowStatus));
         _ = UpdateCurrentSlotAsync();
     }
 

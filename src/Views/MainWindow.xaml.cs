@@ -1,13 +1,17 @@
+using System.ComponentModel;
 using System.Windows;
+using System.Windows.Threading;
 using ProductivityTimesheetApp.Data;
+using ProductivityTimesheetApp.Infrastructure;
 using ProductivityTimesheetApp.Models;
 using ProductivityTimesheetApp.Services;
+using ProductivityTimesheetApp.ViewModels;
 
 namespace ProductivityTimesheetApp.Views;
 
 /// <summary>
 /// The program's one main window: it creates the shared repositories, services and view models
-/// on the one database file and hosts the views in its tabs.
+/// on the one database file, hosts the views in its tabs, and runs the daily focus prompts.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -16,6 +20,15 @@ public partial class MainWindow : Window
     private readonly TodoRepository _todoRepository;
     private readonly GoalRepository _goalRepository;
     private readonly DailyFocusRepository _dailyFocusRepository;
+    private readonly OutlookCalendarService _outlookCalendarService;
+    private readonly MainViewModel _mainViewModel;
+    private readonly DailyFocusViewModel _dailyFocusViewModel;
+    private readonly DispatcherTimer _dayTimer = new() { Interval = TimeSpan.FromMinutes(1) };
+    private FloatingSlotWindow? _floatingWindow;
+    private DailyFocusMorningWindow? _morningWindow;
+    private DateTime? _morningPromptShownOn;
+    private DateTime? _eveningPromptShownOn;
+    private bool _isShutDown;
 
     public MainWindow(AppSettingsService settings)
     {
@@ -24,8 +37,33 @@ public partial class MainWindow : Window
         _todoRepository = new TodoRepository(_timesheetRepository.DatabasePath);
         _goalRepository = new GoalRepository(_timesheetRepository.DatabasePath);
         _dailyFocusRepository = new DailyFocusRepository(_timesheetRepository.DatabasePath);
+        _outlookCalendarService = new OutlookCalendarService(settings);
+        _mainViewModel = new MainViewModel(
+            _timesheetRepository,
+            new CsvTimesheetService(),
+            _outlookCalendarService,
+            new WeeklyPerformanceReportService(_timesheetRepository, _outlookCalendarService, settings),
+            settings,
+            new FileDialogService());
+        _dailyFocusViewModel = new DailyFocusViewModel(_dailyFocusRepository);
         InitializeComponent();
+        TimesheetView.DataContext = _mainViewModel;
+        JournalPage.DataContext = _dailyFocusViewModel;
+        JournalPage.ConfigureExport(_dailyFocusRepository);
+        ApplyFeatureSettings();
+        _mainViewModel.PropertyChanged += async (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainViewModel.SelectedDate))
+                await RefreshStatsBig3Async();
+        };
+        _dailyFocusViewModel.PropertyChanged += async (_, e) =>
+        {
+            if (e.PropertyName == nameof(DailyFocusViewModel.TodayProgressText))
+                await RefreshStatsBig3Async();
+        };
+        _dayTimer.Tick += async (_, _) => await CheckDayAsync();
         Loaded += MainWindow_Loaded;
+        Closing += MainWindow_Closing;
     }
 
     private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
@@ -34,11 +72,116 @@ public partial class MainWindow : Window
         {
             // The to-do tables read the timesheet table, so the timesheet store is created first.
             await _timesheetRepository.InitializeAsync();
+            await _dailyFocusViewModel.InitializeAsync();
+            await _mainViewModel.InitializeAsync();
+            await RefreshStatsBig3Async();
+            _floatingWindow = new FloatingSlotWindow(_settings, _dailyFocusViewModel) { DataContext = _mainViewModel };
+            _floatingWindow.Show();
+            _dayTimer.Start();
+            await CheckDayAsync();
         }
         catch (Exception ex)
         {
-            App.LogStartupException("Opening the database failed", ex);
+            App.LogStartupException("Opening the main window failed", ex);
             MessageBox.Show(this, ex.Message, "Productivity Timesheet", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+
+    /// <summary>
+    /// Shutdown waits for the daily focus edits to be saved, then closes for real.
+    /// </summary>
+    private async void MainWindow_Closing(object? sender, CancelEventArgs e)
+    {
+        if (_isShutDown)
+            return;
+        e.Cancel = true;
+        _dayTimer.Stop();
+        _floatingWindow?.CloseForApplication();
+        _morningWindow?.CloseForApplication();
+        try
+        {
+            await _dailyFocusViewModel.FlushAsync();
+        }
+        catch (Exception ex)
+        {
+            App.LogStartupException("Saving daily focus at shutdown failed", ex);
+        }
+
+        _dailyFocusViewModel.Dispose();
+        _mainViewModel.Dispose();
+        _isShutDown = true;
+        Close();
+    }
+
+    /// <summary>
+    /// The dashboard has a tab of its own when FeatureShowDashboard is on, else a window.
+    /// </summary>
+    private void ApplyFeatureSettings()
+    {
+        DashboardTab.Visibility = _settings.Current.FeatureShowDashboard ? Visibility.Visible : Visibility.Collapsed;
+        if (_settings.Current.FeatureShowDashboard && DashboardPage.DataContext is null)
+            DashboardPage.DataContext = new DashboardViewModel(_timesheetRepository, _settings);
+    }
+
+    private void OpenDashboard_Click(object sender, RoutedEventArgs e)
+    {
+        if (_settings.Current.FeatureShowDashboard)
+        {
+            DashboardTab.IsSelected = true;
+            return;
+        }
+
+        new DashboardWindow { Owner = this, DataContext = new DashboardViewModel(_timesheetRepository, _settings) }.Show();
+    }
+
+    private async Task RefreshStatsBig3Async()
+    {
+        var date = (_mainViewModel.SelectedDate ?? DemoMode.Today).Date;
+        try
+        {
+            _mainViewModel.SetStatsBig3Items(await _dailyFocusRepository.GetBig3ItemsAsync(date, date));
+        }
+        catch (Exception ex)
+        {
+            App.LogStartupException("Reading the Big 3 for the stats failed", ex);
+            _mainViewModel.SetStatsBig3Unavailable();
+        }
+    }
+
+    /// <summary>
+    /// Runs each minute: moves daily focus to a new date, and shows the morning and evening
+    /// prompts once a day when their settings are on, their time has come and they are pending.
+    /// </summary>
+    private async Task CheckDayAsync()
+    {
+        try
+        {
+            var today = DemoMode.Today;
+            await _dailyFocusViewModel.EnsureTodayAsync(today);
+            var settings = _settings.Current;
+            var now = DemoMode.CurrentSlotTime.TimeOfDay;
+            var day = _dailyFocusViewModel.Today;
+            if (_morningPromptShownOn != today && settings.DailyFocusShowAtWorkdayStart &&
+                now >= settings.WorkdayStartTimeValue && day?.MorningPromptStatus == DailyFocusPromptStatus.Pending)
+            {
+                _morningPromptShownOn = today;
+                var groups = settings.DailyFocusShowCurrentGoals
+                    ? DailyFocusGoalContextService.BuildGroups(await _goalRepository.GetAllAsync(), settings.DailyFocusGoalContextHorizons ?? [], today)
+                    : null;
+                _morningWindow = new DailyFocusMorningWindow(_dailyFocusViewModel, settings.DailyFocusAskForGratitude, settings.DailyFocusAskForBig3, groups) { Owner = this };
+                _morningWindow.Show();
+            }
+
+            if (_eveningPromptShownOn != today && settings.DailyFocusShowEveningReflectionAtWorkdayEnd &&
+                now >= settings.EveningReviewTimeValue && day?.EveningPromptStatus == DailyFocusPromptStatus.Pending)
+            {
+                _eveningPromptShownOn = today;
+                new DailyFocusEveningWindow(_dailyFocusViewModel) { Owner = this }.Show();
+            }
+        }
+        catch (Exception ex)
+        {
+            App.LogStartupException("Daily focus check failed", ex);
         }
     }
 }
