@@ -2,7 +2,7 @@ using ProductivityTimesheetApp.Services;
 
 namespace ProductivityTimesheetApp.Tests;
 
-public class StatsSelectionTests
+public class SettingsTests
 {
     [Fact]
     public void CardsSkipUnknownIdsAndKeepTheMaximum()
@@ -29,6 +29,30 @@ public class StatsSelectionTests
             Assert.Equal(["TimeByCategory"], settings.DashboardSections);
             // A selection never stored gets the first ids, up to its maximum.
             Assert.Equal(StatsService.KpiIds.Take(5), settings.TimesheetStatsAdvanced!);
+        }
+        finally
+        {
+            TestEnvironment.WriteSettings(null);
+        }
+    }
+
+    [Fact]
+    public async Task SettingsAreSavedAndLoadedBackNormalized()
+    {
+        try
+        {
+            var service = AppSettingsService.CreateWithDefaults();
+            service.Current.WeeklyReportDay = " friday ";
+            service.Current.Categories = ["Deep Work", " deep work ", "Admin"];
+            service.Current.WorkdayStartTime = "8:30";
+            await service.SaveAsync();
+
+            var loaded = new AppSettingsService();
+
+            Assert.Null(loaded.LoadException);
+            Assert.Equal("Friday", loaded.Current.WeeklyReportDay);
+            Assert.Equal(["Deep Work", "Admin"], loaded.Current.Categories);
+            Assert.Equal(new TimeSpan(8, 30, 0), loaded.Current.WorkdayStartTimeValue);
         }
         finally
         {
