@@ -1,4 +1,6 @@
 using System.ComponentModel;
+using System.Globalization;
+using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Threading;
 using ProductivityTimesheetApp.Data;
@@ -16,6 +18,7 @@ namespace ProductivityTimesheetApp.Views;
 public partial class MainWindow : Window
 {
     private readonly AppSettingsService _settings;
+    private readonly SupabaseAuthService _authService;
     private readonly TimesheetRepository _timesheetRepository;
     private readonly TodoRepository _todoRepository;
     private readonly GoalRepository _goalRepository;
@@ -30,9 +33,10 @@ public partial class MainWindow : Window
     private DateTime? _eveningPromptShownOn;
     private bool _isShutDown;
 
-    public MainWindow(AppSettingsService settings)
+    public MainWindow(AppSettingsService settings, SupabaseAuthService authService, LicenseValidationResult license)
     {
         _settings = settings;
+        _authService = authService;
         _timesheetRepository = new TimesheetRepository();
         _todoRepository = new TodoRepository(_timesheetRepository.DatabasePath);
         _goalRepository = new GoalRepository(_timesheetRepository.DatabasePath);
@@ -47,6 +51,7 @@ public partial class MainWindow : Window
             new FileDialogService());
         _dailyFocusViewModel = new DailyFocusViewModel(_dailyFocusRepository);
         InitializeComponent();
+        TrialStatusText.Text = license.GetIndividualTrialStatusText();
         TimesheetView.DataContext = _mainViewModel;
         JournalPage.DataContext = _dailyFocusViewModel;
         JournalPage.ConfigureExport(_dailyFocusRepository);
@@ -79,6 +84,10 @@ public partial class MainWindow : Window
             _floatingWindow.Show();
             _dayTimer.Start();
             await CheckDayAsync();
+            RemindOfBackup();
+            var updates = new UpdateCheckService(_settings);
+            if (updates.IsCheckDue(DateTimeOffset.UtcNow))
+                await CheckForUpdatesAsync(updates, showEveryAnswer: false);
         }
         catch (Exception ex)
         {
@@ -88,6 +97,11 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// True when the window closed for a sign-out, so the sign-in window comes next.
+    /// </summary>
+    public bool SignedOut { get; private set; }
+
+    /// <summary>
     /// Shutdown waits for the daily focus edits to be saved, then closes for real.
     /// </summary>
     private async void MainWindow_Closing(object? sender, CancelEventArgs e)
@@ -95,6 +109,15 @@ public partial class MainWindow : Window
         if (_isShutDown)
             return;
         e.Cancel = true;
+        await ShutDownDataAsync();
+        Close();
+    }
+
+    /// <summary>
+    /// Saves what is pending and stops every part that writes data.
+    /// </summary>
+    private async Task ShutDownDataAsync()
+    {
         _dayTimer.Stop();
         _floatingWindow?.CloseForApplication();
         _morningWindow?.CloseForApplication();
@@ -110,7 +133,112 @@ public partial class MainWindow : Window
         _dailyFocusViewModel.Dispose();
         _mainViewModel.Dispose();
         _isShutDown = true;
+    }
+
+    private async void SignOut_Click(object sender, RoutedEventArgs e)
+    {
+        await _authService.SignOutAsync();
+        SignedOut = true;
         Close();
+    }
+
+    private async void CheckForUpdates_Click(object sender, RoutedEventArgs e) =>
+        await CheckForUpdatesAsync(new UpdateCheckService(_settings), showEveryAnswer: true);
+
+    /// <summary>
+    /// A newer version opens the update window, whose Skip stores the version; the other answers
+    /// are told only when the user asked.
+    /// </summary>
+    private async Task CheckForUpdatesAsync(UpdateCheckService updates, bool showEveryAnswer)
+    {
+        var (status, update) = await updates.CheckAsync();
+        if (status == UpdateCheckStatus.Available && update is not null)
+        {
+            var window = new UpdateAvailableWindow(update) { Owner = this };
+            window.ShowDialog();
+            if (window.SelectedAction == UpdateDialogAction.Skip)
+            {
+                _settings.Current.SkippedUpdateVersion = update.LatestVersion;
+                await _settings.SaveAsync();
+            }
+        }
+        else if (showEveryAnswer)
+        {
+            var text = status switch
+            {
+                UpdateCheckStatus.UpToDate => "You have the latest version.",
+                UpdateCheckStatus.Skipped => $"Version {update?.LatestVersion} is available; you chose to skip it.",
+                _ => "The update check failed. Please try again later."
+            };
+            MessageBox.Show(this, text, "Check for updates", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+    }
+
+    private BackupService CreateBackupService() => new(_timesheetRepository.DatabasePath, _settings.SettingsPath);
+
+    private async void BackUp_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new SaveFileDialog
+        {
+            Filter = "Backup (*.zip)|*.zip",
+            FileName = $"ProductivityTimesheet-backup-{DateTime.Now:yyyyMMdd-HHmm}.zip"
+        };
+        if (dialog.ShowDialog(this) != true)
+            return;
+        try
+        {
+            await CreateBackupService().CreateBackupAsync(dialog.FileName);
+            _settings.Current.LastBackupUtc = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture);
+            await _settings.SaveAsync();
+            MessageBox.Show(this, "The backup is saved.", "Back up", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, "Back up failed", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+
+    /// <summary>
+    /// The program saves and stops its data first, so nothing it holds overwrites the restored
+    /// files; it then closes and must be started again.
+    /// </summary>
+    private async void Restore_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new OpenFileDialog { Filter = "Backup (*.zip)|*.zip" };
+        if (dialog.ShowDialog(this) != true ||
+            !ConfirmDialogWindow.Show(this, "Restore backup?", "Your current data will be replaced by the backup. A safety backup of it is taken first, and the program closes afterwards.", "Restore", "Cancel"))
+            return;
+        try
+        {
+            var backups = CreateBackupService();
+            await backups.ValidateBackupAsync(dialog.FileName);
+            await ShutDownDataAsync();
+            var result = await backups.RestoreBackupAsync(
+                dialog.FileName,
+                Path.Combine(DemoMode.DataDirectory, "Backups", $"before-restore-{DateTime.Now:yyyyMMdd-HHmmss}.zip"));
+            MessageBox.Show(this, $"The backup is restored. A safety backup of the replaced data is at {result.SafetyBackupPath}.\n\nThe program closes now; start it again to use the restored data.", "Restore", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, "Restore failed", MessageBoxButton.OK, MessageBoxImage.Error);
+            if (!_isShutDown)
+                return;
+        }
+
+        Close();
+    }
+
+    /// <summary>
+    /// Once at start: with the reminder on, a backup older than seven days or none at all is
+    /// mentioned.
+    /// </summary>
+    private void RemindOfBackup()
+    {
+        if (!_settings.Current.BackupReminderEnabled ||
+            DateTimeOffset.TryParse(_settings.Current.LastBackupUtc, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var lastBackup) &&
+            DateTimeOffset.UtcNow - lastBackup < TimeSpan.FromDays(7))
+            return;
+        MessageBox.Show(this, "Your last backup is more than seven days old, or there is none. Use Back up… to make one.", "Backup reminder", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     /// <summary>

@@ -1,0 +1,161 @@
+using System.Text.Json;
+using System.Windows;
+using ProductivityTimesheetApp.Services;
+
+namespace ProductivityTimesheetApp.Views;
+
+/// <summary>
+/// Edits a copy of the settings, so Cancel changes nothing. Save copies the edited values back into
+/// the shared settings, saves them and the Tweek API key, and closes with DialogResult true.
+/// </summary>
+public partial class SettingsWindow : Window
+{
+    private readonly AppSettingsService _settings;
+    private readonly OutlookCalendarService _outlook;
+    private readonly TweekCredentialStore _tweekCredentials;
+    private readonly AppSettings _copy;
+
+    public SettingsWindow(
+        AppSettingsService settings,
+        OutlookCalendarService outlook,
+        TweekCredentialStore tweekCredentials)
+    {
+        InitializeComponent();
+        _settings = settings;
+        _outlook = outlook;
+        _tweekCredentials = tweekCredentials;
+        _copy = JsonSerializer.Deserialize<AppSettings>(JsonSerializer.Serialize(settings.Current))!;
+        DataContext = _copy;
+        AppearanceService.Apply(this, settings.Current, true);
+        CategoriesBox.Text = string.Join(Environment.NewLine, _copy.Categories ?? []);
+        ProjectsBox.Text = string.Join(Environment.NewLine, _copy.Projects ?? []);
+        TweekApiKeyBox.Password = tweekCredentials.Load() ?? string.Empty;
+        ShowSignedInEmail();
+    }
+
+    private async void SignIn_Click(object sender, RoutedEventArgs e)
+    {
+        // Sign-in reads the client id from the shared settings, so the edited one is applied first.
+        _settings.Current.GraphClientId = _copy.GraphClientId;
+        await RunAccountActionAsync(_outlook.SignInAsync, "Sign in");
+    }
+
+    private async void SignOut_Click(object sender, RoutedEventArgs e) =>
+        await RunAccountActionAsync(_outlook.SignOutAsync, "Sign out");
+
+    /// <summary>
+    /// The service saves the settings itself; the copy only takes over the resulting address.
+    /// </summary>
+    private async Task RunAccountActionAsync(Func<Task> action, string title)
+    {
+        AccountButtons.IsEnabled = false;
+        try
+        {
+            await action();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, title, MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+        finally
+        {
+            _copy.SignedInEmail = _settings.Current.SignedInEmail;
+            ShowSignedInEmail();
+            AccountButtons.IsEnabled = true;
+        }
+    }
+
+    private void ShowSignedInEmail() =>
+        SignedInEmailText.Text = string.IsNullOrWhiteSpace(_copy.SignedInEmail) ? "Not signed in" : _copy.SignedInEmail;
+
+    private async void Save_Click(object sender, RoutedEventArgs e)
+    {
+        _copy.Categories = SplitLines(CategoriesBox.Text);
+        _copy.Projects = SplitLines(ProjectsBox.Text);
+        CopyEditedValues(_copy, _settings.Current);
+        try
+        {
+            await _settings.SaveAsync();
+            var key = TweekApiKeyBox.Password.Trim();
+            _tweekCredentials.Save(key.Length == 0 ? null : key);
+            DialogResult = true;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, "Settings", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+
+    private static List<string> SplitLines(string text) =>
+        text.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList();
+
+    /// <summary>
+    /// Only the values this window shows; the rest of AppSettings is state other parts of the
+    /// program keep (sign-in, sync times, popup position …) and is left as it is.
+    /// </summary>
+    private static void CopyEditedValues(AppSettings from, AppSettings to)
+    {
+        to.GraphClientId = from.GraphClientId;
+        to.WorkdayStartTime = from.WorkdayStartTime;
+        to.WorkdayEndTime = from.WorkdayEndTime;
+        to.EveningReviewTime = from.EveningReviewTime;
+        to.TimesheetViewMode = from.TimesheetViewMode;
+        to.TimesheetShowProject = from.TimesheetShowProject;
+        to.TimesheetShowCategory = from.TimesheetShowCategory;
+        to.TimesheetShowEnergyLevel = from.TimesheetShowEnergyLevel;
+        to.TimesheetShowStatus = from.TimesheetShowStatus;
+        to.Categories = from.Categories;
+        to.Projects = from.Projects;
+        to.PopupSize = from.PopupSize;
+        to.PopupOpacityPercent = from.PopupOpacityPercent;
+        to.PopupAlwaysOnTop = from.PopupAlwaysOnTop;
+        to.PopupShowStatusDot = from.PopupShowStatusDot;
+        to.PopupShowNextUp = from.PopupShowNextUp;
+        to.NewSlotSoundEnabled = from.NewSlotSoundEnabled;
+        to.PopupSoundVolume = from.PopupSoundVolume;
+        to.NewSlotVisualHighlightEnabled = from.NewSlotVisualHighlightEnabled;
+        to.MissingActualReminder = from.MissingActualReminder;
+        to.FontSize = from.FontSize;
+        to.Theme = from.Theme;
+        to.OutlookSyncEnabled = from.OutlookSyncEnabled;
+        to.OutlookSyncIntervalMinutes = from.OutlookSyncIntervalMinutes;
+        to.WeeklyReportEnabled = from.WeeklyReportEnabled;
+        to.WeeklyReportRecipient = from.WeeklyReportRecipient;
+        to.WeeklyReportDay = from.WeeklyReportDay;
+        to.WeeklyReportSendTime = from.WeeklyReportSendTime;
+        to.WeeklyReportIncludeGoals = from.WeeklyReportIncludeGoals;
+        to.WeeklyReportIncludeBig3Summary = from.WeeklyReportIncludeBig3Summary;
+        to.WeeklyReportIncludeBig3Titles = from.WeeklyReportIncludeBig3Titles;
+        to.WeeklyReportIncludePlanActual = from.WeeklyReportIncludePlanActual;
+        to.WeeklyReportIncludeCategories = from.WeeklyReportIncludeCategories;
+        to.WeeklyReportIncludeEveningReflections = from.WeeklyReportIncludeEveningReflections;
+        to.WeeklyReportIncludeGratitude = from.WeeklyReportIncludeGratitude;
+        to.DailyFocusShowAtWorkdayStart = from.DailyFocusShowAtWorkdayStart;
+        to.DailyFocusAskForGratitude = from.DailyFocusAskForGratitude;
+        to.DailyFocusAskForBig3 = from.DailyFocusAskForBig3;
+        to.DailyFocusShowCurrentGoals = from.DailyFocusShowCurrentGoals;
+        to.DailyFocusShowBig3InPopup = from.DailyFocusShowBig3InPopup;
+        to.DailyFocusShowEveningReflectionAtWorkdayEnd = from.DailyFocusShowEveningReflectionAtWorkdayEnd;
+        to.FeatureShowStatus = from.FeatureShowStatus;
+        to.FeatureShowNextUp = from.FeatureShowNextUp;
+        to.FeatureShowDashboard = from.FeatureShowDashboard;
+        to.FeatureShowProjects = from.FeatureShowProjects;
+        to.FeatureShowCalendarEvents = from.FeatureShowCalendarEvents;
+        to.FeatureShowProductivitySummary = from.FeatureShowProductivitySummary;
+        to.TodoShowTab = from.TodoShowTab;
+        to.TodoShowSplitButton = from.TodoShowSplitButton;
+        to.TodoShowCompleted = from.TodoShowCompleted;
+        to.TodoProjectList1Title = from.TodoProjectList1Title;
+        to.TodoProjectList2Title = from.TodoProjectList2Title;
+        to.TodoProjectList3Title = from.TodoProjectList3Title;
+        to.TweekIntegrationEnabled = from.TweekIntegrationEnabled;
+        to.TweekCalendarId = from.TweekCalendarId;
+        to.TweekCalendarName = from.TweekCalendarName;
+        to.TweekSyncRangeStartMode = from.TweekSyncRangeStartMode;
+        to.TweekSyncRangeStartCustomDate = from.TweekSyncRangeStartCustomDate;
+        to.TweekSyncRangeEndMode = from.TweekSyncRangeEndMode;
+        to.TweekSyncRangeEndCustomDate = from.TweekSyncRangeEndCustomDate;
+        to.DashboardDefaultView = from.DashboardDefaultView;
+        to.BackupReminderEnabled = from.BackupReminderEnabled;
+    }
+}
