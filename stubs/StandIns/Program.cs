@@ -1,0 +1,4 @@
+using StandIns;
+
+var app = StandInServer.Build(args);
+app.Run();

@@ -1,0 +1,32 @@
+using Microsoft.AspNetCore.Builder;
+using ProductivityTimesheetApp.Infrastructure;
+using StandIns;
+
+namespace ProductivityTimesheetApp.Tests;
+
+/// <summary>
+/// Runs the stand-ins in-process once, on the loopback address the test build's metadata names.
+/// </summary>
+public sealed class StandInsFixture : IAsyncLifetime
+{
+    private WebApplication? _app;
+
+    public async Task InitializeAsync()
+    {
+        var address = new Uri(ApplicationInfo.GetMetadata("SupabaseUrl")).GetLeftPart(UriPartial.Authority);
+        _app = StandInServer.Build(["--urls", address]);
+        await _app.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (_app is not null)
+            await _app.DisposeAsync();
+    }
+}
+
+[CollectionDefinition(Name)]
+public sealed class StandInsCollection : ICollectionFixture<StandInsFixture>
+{
+    public const string Name = "Stand-ins";
+}
