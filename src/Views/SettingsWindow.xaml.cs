@@ -27,8 +27,19 @@ public partial class SettingsWindow : Window
         _copy = JsonSerializer.Deserialize<AppSettings>(JsonSerializer.Serialize(settings.Current))!;
         DataContext = _copy;
         AppearanceService.Apply(this, settings.Current, true);
-        CategoriesBox.Text = string.Join(Environment.NewLine, _copy.Categories ?? []);
+        CategoriesBox.Text = string.Join(Environment.NewLine, (_copy.Categories ?? []).Select(category =>
+            _copy.CategoryColors?.TryGetValue(category, out var color) == true ? $"{category} {color}" : category));
         ProjectsBox.Text = string.Join(Environment.NewLine, _copy.Projects ?? []);
+        RecurringBox.Text = string.Join(Environment.NewLine, (_copy.RecurringPlannedActivities ?? []).Select(rule =>
+            string.Join(" | ", rule.ActivityTitle, rule.StartTime, rule.EndTime, string.Join(", ", rule.DaysOfWeek), rule.Category, rule.EnergyLevel, rule.IsEnabled ? "" : "off").TrimEnd(' ', '|')));
+        StatIdsText.Text = "Cards, comma-separated, from: " + string.Join(", ", StatsService.KpiIds);
+        SectionIdsText.Text = "Sections, comma-separated, from: " + string.Join(", ", StatsService.SectionIds);
+        TimesheetStatsAdvancedBox.Text = string.Join(", ", _copy.TimesheetStatsAdvanced ?? []);
+        TimesheetStatsSimpleBox.Text = string.Join(", ", _copy.TimesheetStatsSimple ?? []);
+        DashboardKpisAdvancedBox.Text = string.Join(", ", _copy.DashboardKpisAdvanced ?? []);
+        DashboardKpisSimpleBox.Text = string.Join(", ", _copy.DashboardKpisSimple ?? []);
+        DashboardSectionsBox.Text = string.Join(", ", _copy.DashboardSections ?? []);
+        GoalContextHorizonsBox.Text = string.Join(", ", _copy.DailyFocusGoalContextHorizons ?? []);
         TweekApiKeyBox.Password = tweekCredentials.Load() ?? string.Empty;
         ShowSignedInEmail();
     }
@@ -70,8 +81,37 @@ public partial class SettingsWindow : Window
 
     private async void Save_Click(object sender, RoutedEventArgs e)
     {
-        _copy.Categories = SplitLines(CategoriesBox.Text);
+        // A trailing "#RRGGBB" on a category line is its colour.
+        var categories = SplitLines(CategoriesBox.Text)
+            .Select(line => line.LastIndexOf(" #", StringComparison.Ordinal) is var index and > 0
+                ? (Name: line[..index].Trim(), Color: line[(index + 1)..])
+                : (Name: line, Color: (string?)null))
+            .ToList();
+        _copy.Categories = categories.Select(category => category.Name).ToList();
+        _copy.CategoryColors = categories.Where(category => category.Color is not null)
+            .GroupBy(category => category.Name, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(group => group.Key, group => group.Last().Color!, StringComparer.OrdinalIgnoreCase);
         _copy.Projects = SplitLines(ProjectsBox.Text);
+        // AppSettingsService drops rules without a title, a valid day or an end after the start.
+        _copy.RecurringPlannedActivities = SplitLines(RecurringBox.Text)
+            .Select(line => line.Split('|', StringSplitOptions.TrimEntries))
+            .Select(fields => new RecurringPlannedActivity
+            {
+                ActivityTitle = fields[0],
+                StartTime = fields.ElementAtOrDefault(1) ?? string.Empty,
+                EndTime = fields.ElementAtOrDefault(2) ?? string.Empty,
+                DaysOfWeek = SplitList(fields.ElementAtOrDefault(3) ?? string.Empty),
+                Category = fields.ElementAtOrDefault(4) ?? string.Empty,
+                EnergyLevel = fields.ElementAtOrDefault(5) ?? string.Empty,
+                IsEnabled = !string.Equals(fields.ElementAtOrDefault(6), "off", StringComparison.OrdinalIgnoreCase)
+            })
+            .ToList();
+        _copy.TimesheetStatsAdvanced = SplitList(TimesheetStatsAdvancedBox.Text);
+        _copy.TimesheetStatsSimple = SplitList(TimesheetStatsSimpleBox.Text);
+        _copy.DashboardKpisAdvanced = SplitList(DashboardKpisAdvancedBox.Text);
+        _copy.DashboardKpisSimple = SplitList(DashboardKpisSimpleBox.Text);
+        _copy.DashboardSections = SplitList(DashboardSectionsBox.Text);
+        _copy.DailyFocusGoalContextHorizons = SplitList(GoalContextHorizonsBox.Text);
         CopyEditedValues(_copy, _settings.Current);
         try
         {
@@ -89,6 +129,9 @@ public partial class SettingsWindow : Window
     private static List<string> SplitLines(string text) =>
         text.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList();
 
+    private static List<string> SplitList(string text) =>
+        text.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList();
+
     /// <summary>
     /// Only the values this window shows; the rest of AppSettings is state other parts of the
     /// program keep (sign-in, sync times, popup position …) and is left as it is.
@@ -105,6 +148,14 @@ public partial class SettingsWindow : Window
         to.TimesheetShowEnergyLevel = from.TimesheetShowEnergyLevel;
         to.TimesheetShowStatus = from.TimesheetShowStatus;
         to.Categories = from.Categories;
+        to.CategoryColors = from.CategoryColors;
+        to.RecurringPlannedActivities = from.RecurringPlannedActivities;
+        to.TimesheetStatsAdvanced = from.TimesheetStatsAdvanced;
+        to.TimesheetStatsSimple = from.TimesheetStatsSimple;
+        to.DashboardKpisAdvanced = from.DashboardKpisAdvanced;
+        to.DashboardKpisSimple = from.DashboardKpisSimple;
+        to.DashboardSections = from.DashboardSections;
+        to.DailyFocusGoalContextHorizons = from.DailyFocusGoalContextHorizons;
         to.Projects = from.Projects;
         to.PopupSize = from.PopupSize;
         to.PopupOpacityPercent = from.PopupOpacityPercent;
