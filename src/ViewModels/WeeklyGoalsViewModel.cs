@@ -433,8 +433,11 @@ public sealed class WeeklyGoalsViewModel : ObservableObject
             // reloaded for the new horizon below and unsaved changes would be lost.
             await _repository.SavePeriodAsync(_periodGoals);
             // Stores where the user was on the old horizon so returning to it restores that period
-            // instead of jumping back to today.
-            _periodAnchors[SelectedHorizon] = SelectedPeriodStart;
+            // instead of jumping back to today. An age-year start is no calendar-year anchor.
+            if (SelectedHorizon != GoalHorizon.Yearly || !IsAgeYearSelected)
+            {
+                _periodAnchors[SelectedHorizon] = SelectedPeriodStart;
+            }
             SelectedHorizon = horizon;
             await LoadPeriodCoreAsync(horizon, _periodAnchors[horizon]);
         });
@@ -1124,17 +1127,20 @@ public sealed class WeeklyGoalsViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Age years have no calendar anchor, so for Yearly the date argument is replaced by
-    /// GetSelectedPeriod and goals are looked up by (mode, value) rather than by date range.
+    /// Age years have no calendar anchor, so in age mode the date argument is replaced by
+    /// GetSelectedPeriod; yearly goals are looked up by (mode, value) rather than by date range.
     /// </summary>
     private async Task LoadPeriodCoreAsync(GoalHorizon horizon, DateTime date)
     {
         GoalPeriod period = GetPeriod(horizon, date);
         if (horizon == GoalHorizon.Yearly)
         {
-            // In calendar mode this still uses SelectedPeriodStart, which has not yet been updated
-            // to the date argument, so the yearly period shown comes from the current selection.
-            period = GetSelectedPeriod();
+            // In age mode the period comes from the selected age; in calendar mode it is the year
+            // that holds the date argument.
+            if (IsAgeYearSelected)
+            {
+                period = GetSelectedPeriod();
+            }
             int value = IsAgeYearSelected ? _selectedAge : period.StartDate.Year;
             IReadOnlyList<Goal> loadedGoals = await _repository.GetYearlyGoalsAsync(_selectedYearlyMode, value);
             await PopulateGoalMetadataAsync(loadedGoals);

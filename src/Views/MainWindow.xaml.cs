@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Globalization;
 using Microsoft.Win32;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Threading;
 using ProductivityTimesheetApp.Data;
 using ProductivityTimesheetApp.Infrastructure;
@@ -53,6 +54,8 @@ public partial class MainWindow : Window
         InitializeComponent();
         TrialStatusText.Text = license.GetIndividualTrialStatusText();
         TimesheetView.DataContext = _mainViewModel;
+        GoalsView.DataContext = new WeeklyGoalsViewModel(_goalRepository, settings);
+        GoalsView.SetDailyFocusViewModel(_dailyFocusViewModel);
         JournalPage.DataContext = _dailyFocusViewModel;
         JournalPage.ConfigureExport(_dailyFocusRepository);
         ApplyFeatureSettings();
@@ -249,6 +252,15 @@ public partial class MainWindow : Window
         DashboardTab.Visibility = _settings.Current.FeatureShowDashboard ? Visibility.Visible : Visibility.Collapsed;
         if (_settings.Current.FeatureShowDashboard && DashboardPage.DataContext is null)
             DashboardPage.DataContext = new DashboardViewModel(_timesheetRepository, _settings);
+    }
+
+    /// <summary>
+    /// The goals are read again each time their tab is shown.
+    /// </summary>
+    private void MainTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (e.OriginalSource == MainTabs && GoalsTab.IsSelected)
+            GoalsView.Reload();
     }
 
     private void OpenDashboard_Click(object sender, RoutedEventArgs e)
