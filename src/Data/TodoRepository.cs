@@ -199,6 +199,8 @@ CREATE UNIQUE INDEX IF NOT EXISTS UX_TodoItems_TweekTaskFull ON TodoItems (Tweek
         // Null sync columns fall back to the schema defaults ("Never", "Local", false), so rows
         // from older layouts read the same as new ones.
         var item = new TodoItem { Id = reader.GetInt64(0), Title = reader.GetString(1), AssignedDate = reader.IsDBNull(2) ? null : DateTime.ParseExact(reader.GetString(2), "yyyy-MM-dd", CultureInfo.InvariantCulture), IsCompleted = reader.GetInt64(3) != 0, Category = reader.IsDBNull(4) ? null : reader.GetString(4), SortOrder = reader.GetInt32(5), ScheduledDate = reader.IsDBNull(6) ? null : DateTime.ParseExact(reader.GetString(6), "yyyy-MM-dd", CultureInfo.InvariantCulture), ScheduledTime = reader.IsDBNull(7) ? null : TimeSpan.Parse(reader.GetString(7), CultureInfo.InvariantCulture), ScheduledTitle = reader.IsDBNull(8) ? null : reader.GetString(8), CreatedAtUtc = DateTime.Parse(reader.GetString(9), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind), UpdatedAtUtc = DateTime.Parse(reader.GetString(10), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind), AdditionalInfo = reader.IsDBNull(11) ? null : reader.GetString(11), RecurrenceType = reader.IsDBNull(12) ? "Never" : reader.GetString(12), RecurrenceSeriesId = reader.IsDBNull(13) ? null : reader.GetString(13), ListKey = reader.IsDBNull(14) ? null : reader.GetString(14), TodoListId = reader.IsDBNull(15) ? null : reader.GetInt64(15), TweekTaskId = reader.IsDBNull(16) ? null : reader.GetString(16), TweekCalendarId = reader.IsDBNull(17) ? null : reader.GetString(17), TweekColorId = reader.IsDBNull(18) ? null : reader.GetString(18), LastSyncedAtUtc = reader.IsDBNull(19) ? null : DateTime.Parse(reader.GetString(19), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind), RemoteFingerprint = reader.IsDBNull(20) ? null : reader.GetString(20), SyncState = reader.IsDBNull(21) ? null : reader.GetString(21), LastSyncError = reader.IsDBNull(22) ? null : reader.GetString(22), IsDeleted = !reader.IsDBNull(23) && reader.GetInt64(23) != 0, DeletedAtUtc = reader.IsDBNull(24) ? null : DateTime.Parse(reader.GetString(24), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind), RecurrenceAuthority = reader.IsDBNull(25) ? "Local" : reader.GetString(25), TweekBaseTaskId = reader.IsDBNull(26) ? null : reader.GetString(26), IsTweekOccurrence = !reader.IsDBNull(27) && reader.GetInt64(27) != 0, IsTweekVirtual = !reader.IsDBNull(28) && reader.GetInt64(28) != 0 };
+        // Rows the list migration mapped keep their old ListKey; the key follows TodoListId.
+        NormalizePlacement(item);
         return item;
     }
 
@@ -321,7 +323,7 @@ VALUES
         // A dated target always clears the list key. An undated one goes through NormalizeListKey,
         // so null or unknown keys land in Project1.
         targetListKey = targetDate is null ? NormalizeListKey(targetListKey) : null;
-        var sourceDate = item.AssignedDate?.Date; var sourceListKey = NormalizeListKey(item.ListKey);
+        var sourceDate = item.AssignedDate?.Date; var sourceListKey = sourceDate is null ? NormalizeListKey(item.ListKey) : null;
         var targetItems = await GetItemsForGroupAsync(connection, transaction, targetDate, targetListKey, item.Id);
         var targetIndex = targetItems.Count;
         if (targetItemId is not null)
@@ -351,7 +353,7 @@ VALUES
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
         targetListKey = targetDate is null ? NormalizeListKey(targetListKey) : null;
-        var sourceDate = item.AssignedDate?.Date; var sourceListKey = NormalizeListKey(item.ListKey);
+        var sourceDate = item.AssignedDate?.Date; var sourceListKey = sourceDate is null ? NormalizeListKey(item.ListKey) : null;
         var targetItems = await GetItemsForGroupAsync(connection, transaction, targetDate, targetListKey, item.Id);
         item.AssignedDate = targetDate; item.ListKey = targetListKey;
         // Out-of-range indexes are clamped. Example: index 9 in a group of 4 becomes 4, which is
@@ -599,6 +601,7 @@ WHERE ScheduledDate IS NOT NULL AND ScheduledTime IS NOT NULL
     public async Task SetSyncedAsync(long id,string tweekTaskId,string calendarId,string fingerprint,string? syncError=null) { var now=DateTime.UtcNow.ToString("O",CultureInfo.InvariantCulture); await ExecuteAsync("UPDATE TodoItems SET TweekTaskId=@task,TweekCalendarId=@calendar,RemoteFingerprint=@fingerprint,LastSyncedAtUtc=@now,SyncState='Synced',LastSyncError=@error WHERE Id=@id",("@task",tweekTaskId),("@calendar",calendarId),("@fingerprint",fingerprint),("@now",now),("@error",(object?)syncError??DBNull.Value),("@id",id)); }
     public async Task SetRecurrenceSyncedAsync(long id,string tweekTaskId,string calendarId,string fingerprint,bool recurring)
     { var now=DateTime.UtcNow.ToString("O",CultureInfo.InvariantCulture); await ExecuteAsync("UPDATE TodoItems SET TweekTaskId=@task,TweekCalendarId=@calendar,TweekBaseTaskId=@base,RecurrenceAuthority=@authority,RemoteFingerprint=@fingerprint,LastSyncedAtUtc=@now,SyncState='Synced',LastSyncError=NULL WHERE Id=@id",("@task",tweekTaskId),("@calendar",calendarId),("@base",recurring?tweekTaskId:DBNull.Value),("@authority",recurring?"Tweek":"Local"),("@fingerprint",fingerprint),("@now",now),("@id",id)); }
+    public Task SetSyncStateAsync(long id,string? syncState) => ExecuteAsync("UPDATE TodoItems SET SyncState=@state WHERE Id=@id",("@state",(object?)syncState??DBNull.Value),("@id",id));
     public Task SetRecurrenceCapabilityFailureAsync(long id,string message) => ExecuteAsync("UPDATE TodoItems SET RecurrenceAuthority='Local',TweekBaseTaskId=NULL,SyncState='Local',LastSyncError=@error WHERE Id=@id",("@error",message),("@id",id));
     public async Task UpsertRemoteAsync(TweekTask remote,long? todoListId,string fingerprint)
     {

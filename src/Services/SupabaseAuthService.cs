@@ -425,7 +425,7 @@ public sealed class SupabaseAuthService
             .FirstOrDefault(value => !string.IsNullOrWhiteSpace(value)) ?? string.Empty;
     }
 
-    private static class WindowsUserDataProtection
+    internal static class WindowsUserDataProtection
     {
         private const int CryptProtectUiForbidden = 0x1;
 

@@ -232,8 +232,10 @@ public sealed partial class TweekSyncService : IDisposable
                 // would cause sync ping-pong and ambiguous deletion policy.
                 if (await _repository.HasActiveTombstoneAsync(remote.Id))
                     continue;
+                // A recurring task's own date stands for its start, as on the local side: an
+                // occurrence's DtStart is the series start, which its local row does not keep.
                 var fingerprint = Fingerprint(remote.Text, remote.Date, remote.Done, remote.Note, remote.ColorId,
-                    remote.ListId, remote.Frequency, ParseDate(remote.DtStart));
+                    remote.ListId, remote.Frequency, remote.Frequency > 0 ? remote.Date : null);
                 if (local.TryGetValue(remote.Id, out var existing))
                 {
                     var listId = existing.TodoListId is null
@@ -308,7 +310,7 @@ public sealed partial class TweekSyncService : IDisposable
             var listId = confirmed.Date is null && confirmed.ListId is not null && byRemoteList.TryGetValue(confirmed.ListId, out var confirmedList)
                 ? (long?)confirmedList.Id : null;
             var fingerprint = Fingerprint(confirmed.Text, confirmed.Date, confirmed.Done, confirmed.Note,
-                confirmed.ColorId, confirmed.ListId, confirmed.Frequency, ParseDate(confirmed.DtStart));
+                confirmed.ColorId, confirmed.ListId, confirmed.Frequency, confirmed.Frequency > 0 ? confirmed.Date : null);
             await _repository.UpsertRemoteAsync(confirmed, listId, fingerprint);
         }
     }
@@ -368,14 +370,6 @@ public sealed partial class TweekSyncService : IDisposable
         "Weekdays" => 5,
         _ => null
     };
-
-    /// <summary>
-    /// Only the date part is kept, so times in DtStart do not change the fingerprint.
-    /// </summary>
-    private static DateTime? ParseDate(string? value) =>
-        DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed)
-            ? parsed.Date
-            : null;
 
     internal static bool IsNewTaskInSyncScope(TodoItem item, string? remoteListId, TweekSyncRange range) =>
         item.AssignedDate is null ? !string.IsNullOrWhiteSpace(remoteListId) : range.Contains(item.AssignedDate.Value);

@@ -542,6 +542,8 @@ public sealed class TodoViewModel : ObservableObject
             item.SyncState = "RecurrencePending";
         }
         await _repository.SaveAsync(item);
+        // SaveAsync leaves the sync columns alone, so the state is written on its own.
+        await _repository.SetSyncStateAsync(item.Id, item.SyncState);
         if (!string.IsNullOrWhiteSpace(item.TweekTaskId) && _tweekSync is not null)
             await _tweekSync.QueueSeriesUpdateAsync(item);
         else

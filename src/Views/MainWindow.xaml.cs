@@ -27,6 +27,8 @@ public partial class MainWindow : Window
     private readonly OutlookCalendarService _outlookCalendarService;
     private readonly MainViewModel _mainViewModel;
     private readonly DailyFocusViewModel _dailyFocusViewModel;
+    private readonly TweekSyncService _tweekSyncService;
+    private readonly TodoViewModel _todoViewModel;
     private readonly DispatcherTimer _dayTimer = new() { Interval = TimeSpan.FromMinutes(1) };
     private FloatingSlotWindow? _floatingWindow;
     private DailyFocusMorningWindow? _morningWindow;
@@ -51,18 +53,31 @@ public partial class MainWindow : Window
             settings,
             new FileDialogService());
         _dailyFocusViewModel = new DailyFocusViewModel(_dailyFocusRepository);
+        _tweekSyncService = new TweekSyncService(_todoRepository, settings);
+        _todoViewModel = new TodoViewModel(_todoRepository, settings, _tweekSyncService);
         InitializeComponent();
+        AppearanceService.Apply(this, settings.Current);
         TrialStatusText.Text = license.GetIndividualTrialStatusText();
         TimesheetView.DataContext = _mainViewModel;
         GoalsView.DataContext = new WeeklyGoalsViewModel(_goalRepository, settings);
         GoalsView.SetDailyFocusViewModel(_dailyFocusViewModel);
+        TodoPage.DataContext = _todoViewModel;
+        TimesheetView.SplitPane.DataContext = _todoViewModel;
+        TimesheetView.TodoDropped += async (_, _) => await _todoViewModel.LoadAsync();
+        _tweekSyncService.SyncStateChanged += () => Dispatcher.InvokeAsync(_todoViewModel.LoadAsync);
+        _timesheetRepository.SlotSaved += slot => Dispatcher.InvokeAsync(() =>
+            _todoViewModel.ReconcileScheduledSlotAsync(slot.Date, slot.StartTime, slot.PlannedActivity));
+        _todoViewModel.AddToBig3Requested += AddToTodayBig3;
         JournalPage.DataContext = _dailyFocusViewModel;
         JournalPage.ConfigureExport(_dailyFocusRepository);
         ApplyFeatureSettings();
         _mainViewModel.PropertyChanged += async (_, e) =>
         {
             if (e.PropertyName == nameof(MainViewModel.SelectedDate))
+            {
                 await RefreshStatsBig3Async();
+                await _todoViewModel.SetSplitReferenceDateAsync((_mainViewModel.SelectedDate ?? DemoMode.Today).Date);
+            }
         };
         _dailyFocusViewModel.PropertyChanged += async (_, e) =>
         {
@@ -80,6 +95,8 @@ public partial class MainWindow : Window
         {
             // The to-do tables read the timesheet table, so the timesheet store is created first.
             await _timesheetRepository.InitializeAsync();
+            await _todoViewModel.InitializeAsync();
+            await _tweekSyncService.StartAsync();
             await _dailyFocusViewModel.InitializeAsync();
             await _mainViewModel.InitializeAsync();
             await RefreshStatsBig3Async();
@@ -135,6 +152,7 @@ public partial class MainWindow : Window
 
         _dailyFocusViewModel.Dispose();
         _mainViewModel.Dispose();
+        _tweekSyncService.Dispose();
         _isShutDown = true;
     }
 
@@ -245,10 +263,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The dashboard has a tab of its own when FeatureShowDashboard is on, else a window.
+    /// The to-do tab and split button follow their settings; the dashboard has a tab of its own
+    /// when FeatureShowDashboard is on, else a window.
     /// </summary>
     private void ApplyFeatureSettings()
     {
+        TodoTab.Visibility = _settings.Current.TodoShowTab ? Visibility.Visible : Visibility.Collapsed;
+        TimesheetView.SplitButton.Visibility = _settings.Current.TodoShowSplitButton ? Visibility.Visible : Visibility.Collapsed;
         DashboardTab.Visibility = _settings.Current.FeatureShowDashboard ? Visibility.Visible : Visibility.Collapsed;
         if (_settings.Current.FeatureShowDashboard && DashboardPage.DataContext is null)
             DashboardPage.DataContext = new DashboardViewModel(_timesheetRepository, _settings);
@@ -261,6 +282,31 @@ public partial class MainWindow : Window
     {
         if (e.OriginalSource == MainTabs && GoalsTab.IsSelected)
             GoalsView.Reload();
+    }
+
+    /// <summary>
+    /// A to-do's title goes into the first blank item of today's Big 3, which then saves itself.
+    /// </summary>
+    private void AddToTodayBig3(TodoItem item)
+    {
+        var blank = _dailyFocusViewModel.TodayBig3Items?.OrderBy(big3 => big3.Position).FirstOrDefault(big3 => string.IsNullOrWhiteSpace(big3.Text));
+        if (blank is null)
+        {
+            MessageBox.Show(this, "Today's Big 3 is already full.", "Big 3", MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+
+        blank.Text = item.Title;
+    }
+
+    private void OpenSettings_Click(object sender, RoutedEventArgs e)
+    {
+        if (new SettingsWindow(_settings, _outlookCalendarService, new TweekCredentialStore()) { Owner = this }.ShowDialog() != true)
+            return;
+        _mainViewModel.ReloadSettings();
+        _floatingWindow?.ApplyUserSettings();
+        AppearanceService.Apply(this, _settings.Current);
+        ApplyFeatureSettings();
     }
 
     private void OpenDashboard_Click(object sender, RoutedEventArgs e)

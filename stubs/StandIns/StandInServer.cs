@@ -12,6 +12,7 @@ public static class StandInServer
         var app = builder.Build();
         HostedAccountStandIn.Map(app);
         UpdateFeedStandIn.Map(app);
+        TweekStandIn.Map(app);
         return app;
     }
 }

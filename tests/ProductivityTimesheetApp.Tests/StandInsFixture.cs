@@ -9,12 +9,14 @@ namespace ProductivityTimesheetApp.Tests;
 /// </summary>
 public sealed class StandInsFixture : IAsyncLifetime
 {
+    public const string TweekKey = "test-tweek-key";
     private WebApplication? _app;
 
     public async Task InitializeAsync()
     {
         var address = new Uri(ApplicationInfo.GetMetadata("SupabaseUrl")).GetLeftPart(UriPartial.Authority);
         _app = StandInServer.Build(["--urls", address]);
+        TweekStandIn.AcceptKey(TweekKey);
         await _app.StartAsync();
     }
 

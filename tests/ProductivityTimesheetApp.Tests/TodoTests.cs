@@ -1,0 +1,134 @@
+using Microsoft.Data.Sqlite;
+using ProductivityTimesheetApp.Data;
+using ProductivityTimesheetApp.Models;
+using ProductivityTimesheetApp.Services;
+using ProductivityTimesheetApp.ViewModels;
+
+namespace ProductivityTimesheetApp.Tests;
+
+public class TodoTests
+{
+    [Fact]
+    public async Task AddedTodosLandOnTheirDayOrInTheFirstList()
+    {
+        var (model, _) = await OpenAsync();
+        await model.AddAsync("Book dentist", model.Days[1].Date);
+        await model.AddAsync("  Read the manual ", null);
+        await model.AddAsync("   ", model.Days[1].Date);
+
+        Assert.Equal(["Book dentist"], Titles(model.Days[1].Items));
+        Assert.Equal(["Read the manual"], Titles(model.ProjectLists[0].Items));
+    }
+
+    [Fact]
+    public async Task CompletedTodosStayCompleted()
+    {
+        var (model, repository) = await OpenAsync();
+        await model.AddAsync("Pay invoice", model.Days[2].Date);
+        await model.SetCompletedAsync(model.Days[2].Items[0], true);
+
+        Assert.True((await repository.GetDayAsync(model.Days[2].Date)).Single().IsCompleted);
+    }
+
+    [Fact]
+    public async Task EditsAreSaved()
+    {
+        var (model, repository) = await OpenAsync();
+        await model.AddAsync("Draft", model.Days[3].Date);
+        var item = model.Days[3].Items[0];
+        await model.RenameAsync(item, " Draft the budget ");
+        await model.SetAdditionalInfoAsync(item, " Use last year's figures ");
+
+        var saved = (await repository.GetDayAsync(model.Days[3].Date)).Single();
+        Assert.Equal(("Draft the budget", "Use last year's figures"), (saved.Title, saved.AdditionalInfo));
+    }
+
+    [Fact]
+    public async Task MovesBetweenDaysAndListsCanBeUndone()
+    {
+        var (model, _) = await OpenAsync();
+        await model.AddAsync("Call supplier", model.Days[0].Date);
+        await model.MoveAsync(model.Days[0].Items[0], model.Days[3].Date);
+        Assert.Equal(["Call supplier"], Titles(model.Days[3].Items));
+
+        await model.MoveAsync(model.Days[3].Items[0], null, model.ProjectLists[1].Key);
+        Assert.Empty(model.Days[3].Items);
+        Assert.Equal(["Call supplier"], Titles(model.ProjectLists[1].Items));
+
+        await model.UndoAsync();
+        Assert.Equal(["Call supplier"], Titles(model.Days[3].Items));
+        Assert.Empty(model.ProjectLists[1].Items);
+    }
+
+    [Fact]
+    public async Task CompletingARecurringTodoAddsItsNextOccurrenceOnce()
+    {
+        var (model, repository) = await OpenAsync();
+        var day = model.Days[0].Date;
+        await model.AddAsync("Water plants", day);
+        await model.SetRecurrenceAsync(model.Days[0].Items[0], "Weekly");
+        var item = model.Days[0].Items[0];
+        await model.SetCompletedAsync(item, true);
+        await model.SetCompletedAsync(item, false);
+        await model.SetCompletedAsync(item, true);
+
+        var next = Assert.Single(await repository.GetDayAsync(day.AddDays(7)));
+        Assert.Equal(("Water plants", false, "Weekly"), (next.Title, next.IsCompleted, next.RecurrenceType));
+    }
+
+    [Fact]
+    public async Task ReorderingWithinADayKeepsTheDroppedPlace()
+    {
+        var (model, _) = await OpenAsync();
+        foreach (var title in new[] { "A", "B", "C" })
+            await model.AddAsync(title, model.Days[4].Date);
+        var items = model.Days[4].Items;
+
+        // A drop of C onto A, as TodoItemControl makes it.
+        await model.MoveAsync(items[2], items[0].AssignedDate, items[0].ListKey, items[0].Id, false);
+
+        Assert.Equal(["C", "A", "B"], Titles(model.Days[4].Items));
+    }
+
+    [Fact]
+    public async Task ReorderingAListFromBeforeTheListMigrationKeepsItsTodos()
+    {
+        var path = TestEnvironment.NewDatabasePath();
+        await using (var connection = new SqliteConnection($"Data Source={path}"))
+        {
+            await connection.OpenAsync();
+            await using var command = connection.CreateCommand();
+            command.CommandText = """
+                CREATE TABLE TodoItems (Id INTEGER PRIMARY KEY AUTOINCREMENT, Title TEXT NOT NULL, AssignedDate TEXT NULL,
+                    IsCompleted INTEGER NOT NULL DEFAULT 0, Category TEXT NULL, SortOrder INTEGER NOT NULL DEFAULT 0,
+                    ScheduledDate TEXT NULL, ScheduledTime TEXT NULL, ScheduledTitle TEXT NULL, CreatedAtUtc TEXT NOT NULL, UpdatedAtUtc TEXT NOT NULL);
+                INSERT INTO TodoItems (Title, SortOrder, CreatedAtUtc, UpdatedAtUtc) VALUES
+                    ('A', 0, '2024-01-01T00:00:00Z', '2024-01-01T00:00:00Z'),
+                    ('B', 1, '2024-01-01T00:00:00Z', '2024-01-01T00:00:00Z'),
+                    ('C', 2, '2024-01-01T00:00:00Z', '2024-01-01T00:00:00Z');
+                """;
+            await command.ExecuteNonQueryAsync();
+        }
+        var (model, _) = await OpenAsync(path);
+        var items = model.ProjectLists[0].Items;
+
+        await model.MoveAsync(items[2], items[0].AssignedDate, items[0].ListKey, items[0].Id, false);
+
+        Assert.Equal(["C", "A", "B"], Titles(model.ProjectLists[0].Items));
+    }
+
+    /// <summary>
+    /// Opens the to-dos as the program does: the timesheet table first, then the to-do view model.
+    /// </summary>
+    private static async Task<(TodoViewModel Model, TodoRepository Repository)> OpenAsync(string? path = null)
+    {
+        path ??= TestEnvironment.NewDatabasePath();
+        await new TimesheetRepository(path).InitializeAsync();
+        var repository = new TodoRepository(path);
+        var model = new TodoViewModel(repository, new AppSettingsService());
+        await model.InitializeAsync();
+        return (model, repository);
+    }
+
+    private static string[] Titles(IEnumerable<TodoItem> items) => items.Select(item => item.Title).ToArray();
+}
