@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Reflection;
 using System.Text.Json;
 using ProductivityTimesheetApp.Infrastructure;
 using ProductivityTimesheetApp.Models;
@@ -186,11 +185,8 @@ public sealed class TweekApiClient
 
     private static string GetApiUrl()
     {
-        var url = Assembly.GetExecutingAssembly()
-            .GetCustomAttributes<AssemblyMetadataAttribute>()
-            .FirstOrDefault(attribute => string.Equals(attribute.Key, ApiUrlMetadataKey, StringComparison.Ordinal))
-            ?.Value?.Trim().TrimEnd('/');
-        return string.IsNullOrEmpty(url)
+        var url = ApplicationInfo.GetMetadata(ApiUrlMetadataKey).TrimEnd('/');
+        return url.Length == 0
             ? throw new TweekApiException("The Tweek API address is not configured in this build.")
             : url;
     }
