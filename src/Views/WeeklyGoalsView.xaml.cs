@@ -139,12 +139,14 @@ public partial class WeeklyGoalsView : UserControl
     private void MatrixGoalRow_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (sender is not Border { DataContext: Goal goal } row) return;
-        if ((Keyboard.Modifiers & ModifierKeys.Alt) != 0 && (e.Key == Key.Up || e.Key == Key.Down))
+        // With Alt held WPF reports Key.System and the pressed key in SystemKey.
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        if ((Keyboard.Modifiers & ModifierKeys.Alt) != 0 && (key == Key.Up || key == Key.Down))
         {
             e.Handled = true;
             // The move is not awaited, so the key handler returns at once. The final argument is
             // true here and false in the overview handler.
-            if (DataContext is WeeklyGoalsViewModel viewModel) _ = viewModel.MoveVisibleGoalAsync(goal, e.Key == Key.Up ? -1 : 1, true);
+            if (DataContext is WeeklyGoalsViewModel viewModel) _ = viewModel.MoveVisibleGoalAsync(goal, key == Key.Up ? -1 : 1, true);
             return;
         }
         if (e.Key != Key.F2) return;
@@ -259,11 +261,12 @@ public partial class WeeklyGoalsView : UserControl
 
     private async void OverviewGoalCard_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if ((Keyboard.Modifiers & ModifierKeys.Alt) == 0 || e.Key is not (Key.Up or Key.Down)
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        if ((Keyboard.Modifiers & ModifierKeys.Alt) == 0 || key is not (Key.Up or Key.Down)
             || sender is not Border { DataContext: Goal goal } || DataContext is not WeeklyGoalsViewModel viewModel)
             return;
         e.Handled = true;
-        await viewModel.MoveVisibleGoalAsync(goal, e.Key == Key.Up ? -1 : 1, false);
+        await viewModel.MoveVisibleGoalAsync(goal, key == Key.Up ? -1 : 1, false);
     }
 
     private static void BeginMatrixTitleEdit(Border row)
