@@ -1,5 +1,6 @@
 using Microsoft.Data.Sqlite;
 using ProductivityTimesheetApp.Data;
+using ProductivityTimesheetApp.Infrastructure;
 using ProductivityTimesheetApp.Models;
 using ProductivityTimesheetApp.Services;
 using ProductivityTimesheetApp.ViewModels;
@@ -39,8 +40,83 @@ public class TodoTests
         await model.RenameAsync(item, " Draft the budget ");
         await model.SetAdditionalInfoAsync(item, " Use last year's figures ");
 
+        await model.SetCategoryAsync(item, "Finance");
+        await model.SetTweekColorAsync(item, "red");
+
         var saved = (await repository.GetDayAsync(model.Days[3].Date)).Single();
-        Assert.Equal(("Draft the budget", "Use last year's figures"), (saved.Title, saved.AdditionalInfo));
+        Assert.Equal(("Draft the budget", "Use last year's figures", "Finance", "red"), (saved.Title, saved.AdditionalInfo, saved.Category, saved.TweekColorId));
+    }
+
+    [Fact]
+    public async Task ADeletedTodoComesBackWithUndo()
+    {
+        var (model, _) = await OpenAsync();
+        await model.AddAsync("First", model.Days[2].Date);
+        await model.AddAsync("Second", model.Days[2].Date);
+        await model.DeleteAsync(model.Days[2].Items[0]);
+        Assert.Equal(["Second"], Titles(model.Days[2].Items));
+
+        await model.UndoAsync();
+
+        Assert.Equal(["First", "Second"], Titles(model.Days[2].Items).Order());
+    }
+
+    [Fact]
+    public async Task TodosMoveToTomorrowAndYesterdaysUnfinishedCarryOverToToday()
+    {
+        var (model, repository) = await OpenAsync();
+        var today = DemoMode.Today;
+        await repository.SaveAsync(new TodoItem { Title = "Done yesterday", AssignedDate = today.AddDays(-1), IsCompleted = true });
+        await repository.SaveAsync(new TodoItem { Title = "Left over", AssignedDate = today.AddDays(-1) });
+        await repository.SaveAsync(new TodoItem { Title = "Later", AssignedDate = today });
+
+        await model.MoveYesterdayUnfinishedToTodayAsync();
+        await model.MoveToTomorrowAsync((await repository.GetDayAsync(today)).Single(item => item.Title == "Later"));
+
+        Assert.Equal(["Left over"], Titles(await repository.GetDayAsync(today)));
+        Assert.Equal(["Later"], Titles(await repository.GetDayAsync(today.AddDays(1))));
+        Assert.Equal(["Done yesterday"], Titles(await repository.GetDayAsync(today.AddDays(-1))));
+    }
+
+    [Fact]
+    public async Task ProjectListsAreAddedRenamedAndDeleted()
+    {
+        var (model, _) = await OpenAsync();
+        var count = model.ProjectLists.Count;
+        await model.AddProjectListAsync();
+        var list = model.ProjectLists[^1];
+        await model.RenameProjectListAsync(list, " Garden ");
+        Assert.Equal("Garden", list.Title);
+
+        await model.RemoveProjectListAsync(list);
+
+        Assert.Equal(count, model.ProjectLists.Count);
+        Assert.DoesNotContain(model.ProjectLists, candidate => candidate.Title == "Garden");
+    }
+
+    [Fact]
+    public async Task OutboxMergeRulesKeepOneEntryPerTodo()
+    {
+        var (_, repository) = await OpenAsync();
+        var item = new TodoItem { Title = "Never synced", AssignedDate = DemoMode.Today };
+        await repository.SaveAsync(item);
+        await repository.QueueOperationAsync(item.Id, null, "Create");
+        await repository.QueueOperationAsync(item.Id, null, "Update");
+        Assert.Equal("Create", Assert.Single(await repository.GetReadyOutboxAsync()).Operation);
+
+        // Deleting a to-do that never reached Tweek sends nothing and removes it at once.
+        await repository.SoftDeleteForSyncAsync(item);
+        Assert.Equal(0, await repository.GetPendingOutboxCountAsync());
+        Assert.Null(await repository.GetByIdAsync(item.Id));
+
+        var synced = new TodoItem { Title = "Synced", AssignedDate = DemoMode.Today, TweekTaskId = "task-1" };
+        await repository.SaveAsync(synced);
+        await repository.SoftDeleteForSyncAsync(synced);
+        // A queued delete of a synced to-do wins over a later update; it waits a few seconds so an
+        // undo can still cancel it.
+        await repository.QueueOperationAsync(synced.Id, "task-1", "Update");
+        Assert.Equal(1, await repository.GetPendingOutboxCountAsync());
+        Assert.Empty(await repository.GetReadyOutboxAsync());
     }
 
     [Fact]
