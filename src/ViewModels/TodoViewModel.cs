@@ -185,6 +185,7 @@ public sealed class TodoViewModel : ObservableObject
         foreach (var list in lists)
             ProjectLists.Add(new TodoProjectList { Id = list.Id, Title = list.Name, TweekListId = list.TweekListId });
         OnPropertyChanged(nameof(ProjectListColumnCount));
+        OnPropertyChanged(nameof(IsTweekConfigured));
 
         foreach (var item in items)
         {

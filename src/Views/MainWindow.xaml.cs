@@ -130,7 +130,8 @@ public partial class MainWindow : Window
             return;
         e.Cancel = true;
         await ShutDownDataAsync();
-        Close();
+        // WPF refuses Close inside Closing, and the flush may finish at once: close once the event has returned.
+        _ = Dispatcher.InvokeAsync(Close);
     }
 
     /// <summary>
@@ -276,12 +277,14 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The goals are read again each time their tab is shown.
+    /// The goals are read again each time their tab is shown; opening the to-dos asks for a sync.
     /// </summary>
     private void MainTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (e.OriginalSource == MainTabs && GoalsTab.IsSelected)
             GoalsView.Reload();
+        if (e.OriginalSource == MainTabs && TodoTab.IsSelected)
+            _tweekSyncService.RequestTodoViewSync();
     }
 
     /// <summary>
@@ -299,14 +302,17 @@ public partial class MainWindow : Window
         blank.Text = item.Title;
     }
 
-    private void OpenSettings_Click(object sender, RoutedEventArgs e)
+    private async void OpenSettings_Click(object sender, RoutedEventArgs e)
     {
         if (new SettingsWindow(_settings, _outlookCalendarService, new TweekCredentialStore()) { Owner = this }.ShowDialog() != true)
             return;
         _mainViewModel.ReloadSettings();
+        _mainViewModel.RefreshStats();
         _floatingWindow?.ApplyUserSettings();
         AppearanceService.Apply(this, _settings.Current);
         ApplyFeatureSettings();
+        await _tweekSyncService.StartAsync();
+        await _todoViewModel.LoadAsync();
     }
 
     private void OpenDashboard_Click(object sender, RoutedEventArgs e)

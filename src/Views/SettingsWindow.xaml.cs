@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Windows;
 using ProductivityTimesheetApp.Services;
 
@@ -81,10 +82,10 @@ public partial class SettingsWindow : Window
 
     private async void Save_Click(object sender, RoutedEventArgs e)
     {
-        // A trailing "#RRGGBB" on a category line is its colour.
+        // A trailing "#RRGGBB" on a category line is its colour; any other "#…" belongs to the name.
         var categories = SplitLines(CategoriesBox.Text)
-            .Select(line => line.LastIndexOf(" #", StringComparison.Ordinal) is var index and > 0
-                ? (Name: line[..index].Trim(), Color: line[(index + 1)..])
+            .Select(line => Regex.Match(line, @"^(.+?)\s+(#[0-9A-Fa-f]{6})$") is { Success: true } match
+                ? (Name: match.Groups[1].Value, Color: match.Groups[2].Value)
                 : (Name: line, Color: (string?)null))
             .ToList();
         _copy.Categories = categories.Select(category => category.Name).ToList();
@@ -164,7 +165,6 @@ public partial class SettingsWindow : Window
         to.PopupShowNextUp = from.PopupShowNextUp;
         to.NewSlotSoundEnabled = from.NewSlotSoundEnabled;
         to.PopupSoundVolume = from.PopupSoundVolume;
-        to.NewSlotVisualHighlightEnabled = from.NewSlotVisualHighlightEnabled;
         to.MissingActualReminder = from.MissingActualReminder;
         to.FontSize = from.FontSize;
         to.Theme = from.Theme;
@@ -187,12 +187,8 @@ public partial class SettingsWindow : Window
         to.DailyFocusShowCurrentGoals = from.DailyFocusShowCurrentGoals;
         to.DailyFocusShowBig3InPopup = from.DailyFocusShowBig3InPopup;
         to.DailyFocusShowEveningReflectionAtWorkdayEnd = from.DailyFocusShowEveningReflectionAtWorkdayEnd;
-        to.FeatureShowStatus = from.FeatureShowStatus;
         to.FeatureShowNextUp = from.FeatureShowNextUp;
         to.FeatureShowDashboard = from.FeatureShowDashboard;
-        to.FeatureShowProjects = from.FeatureShowProjects;
-        to.FeatureShowCalendarEvents = from.FeatureShowCalendarEvents;
-        to.FeatureShowProductivitySummary = from.FeatureShowProductivitySummary;
         to.TodoShowTab = from.TodoShowTab;
         to.TodoShowSplitButton = from.TodoShowSplitButton;
         to.TodoShowCompleted = from.TodoShowCompleted;

@@ -67,6 +67,15 @@ public sealed class TweekSyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task TheSyncButtonFollowsTheSettingsAtTheReloadAfterASave()
+    {
+        var raised = new List<string?>();
+        _model.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        await _model.LoadAsync();
+        Assert.Contains(nameof(TodoViewModel.IsTweekConfigured), raised);
+    }
+
+    [Fact]
     public async Task AFailedWriteWaitsAndIsThenRetried()
     {
         var item = new TodoItem { Title = "Renew insurance", AssignedDate = _today };
