@@ -119,10 +119,11 @@ public static class DateFormats
 
     /// <summary>
     /// Shows a shared month and year once: "29 Dec 2025 – 04 Jan 2026", "28 Feb – 06 Mar 2025",
-    /// "03 – 09 Mar 2025".
+    /// "03 – 09 Mar 2025"; a range of one day is that date, "13 Dec 2026".
     /// </summary>
     public static string Range(DateTime start, DateTime end)
     {
+        if (start.Date == end.Date) return end.ToString("dd MMM yyyy", CultureInfo.InvariantCulture);
         var startFormat = start.Year != end.Year ? "dd MMM yyyy" : start.Month != end.Month ? "dd MMM" : "dd";
         return $"{start.ToString(startFormat, CultureInfo.InvariantCulture)} – {end.ToString("dd MMM yyyy", CultureInfo.InvariantCulture)}";
     }

@@ -398,10 +398,10 @@ public sealed partial class AppSettingsService
             settings.TimesheetViewMode,
             TimesheetViewModeOptions,
             "Advanced");
-        settings.DashboardKpisAdvanced = NormalizeStatsSelection(settings.DashboardKpisAdvanced, StatsService.KpiIds, maxCount: 4);
-        settings.DashboardKpisSimple = NormalizeStatsSelection(settings.DashboardKpisSimple, StatsService.KpiIds, maxCount: 4);
-        settings.TimesheetStatsAdvanced = NormalizeStatsSelection(settings.TimesheetStatsAdvanced, StatsService.KpiIds, maxCount: 5);
-        settings.TimesheetStatsSimple = NormalizeStatsSelection(settings.TimesheetStatsSimple, StatsService.KpiIds, maxCount: 5);
+        settings.DashboardKpisAdvanced = NormalizeStatsSelection(settings.DashboardKpisAdvanced, StatsService.KpiIds, maxCount: 4, StatsService.DefaultKpis("Advanced"));
+        settings.DashboardKpisSimple = NormalizeStatsSelection(settings.DashboardKpisSimple, StatsService.KpiIds, maxCount: 4, StatsService.DefaultKpis("Simple"));
+        settings.TimesheetStatsAdvanced = NormalizeStatsSelection(settings.TimesheetStatsAdvanced, StatsService.KpiIds, maxCount: 5, StatsService.DefaultKpis("Advanced"));
+        settings.TimesheetStatsSimple = NormalizeStatsSelection(settings.TimesheetStatsSimple, StatsService.KpiIds, maxCount: 5, StatsService.DefaultKpis("Simple"));
         settings.DashboardSections = NormalizeStatsSelection(settings.DashboardSections, StatsService.SectionIds, maxCount: 5);
         // Same pattern as the timesheet block: a blank default view must be checked before it is
         // normalized to "Today", and it turns on every dashboard tile.
@@ -657,13 +657,14 @@ public sealed partial class AppSettingsService
 
     /// <summary>
     /// Keeps the allowed ids in their own spelling, once each and at most maxCount of them. A
-    /// selection that was never stored gets the first maxCount allowed ids.
+    /// selection that was never stored starts from the given defaults, else the first allowed ids.
     /// </summary>
     public static List<string> NormalizeStatsSelection(
         List<string>? selection,
         IReadOnlyList<string> allowedValues,
-        int maxCount) =>
-        (selection ?? allowedValues.AsEnumerable())
+        int maxCount,
+        IReadOnlyList<string>? defaults = null) =>
+        (selection ?? defaults ?? allowedValues.AsEnumerable())
             .Select(value => NormalizeOption(value, allowedValues, string.Empty))
             .Where(value => value.Length > 0)
             .Distinct(StringComparer.Ordinal)

@@ -1675,7 +1675,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     private static bool IsStatsProperty(string? propertyName) =>
         propertyName is nameof(TimesheetSlot.PlannedActivity)
             or nameof(TimesheetSlot.ActualActivity)
-            or nameof(TimesheetSlot.Project)
+            or nameof(TimesheetSlot.Category)
             or nameof(TimesheetSlot.EnergyLevel);
 
     private bool PreviousSlotIsMissingActual()

@@ -331,7 +331,10 @@ public partial class MainWindow : Window
         var date = (_mainViewModel.SelectedDate ?? DemoMode.Today).Date;
         try
         {
-            _mainViewModel.SetStatsBig3Items(await _dailyFocusRepository.GetBig3ItemsAsync(date, date));
+            // Today's Big 3 is taken as the daily focus view model holds it, since its edits are saved later.
+            _mainViewModel.SetStatsBig3Items(date == _dailyFocusViewModel.Today?.FocusDate
+                ? _dailyFocusViewModel.TodayPopulatedBig3Items
+                : await _dailyFocusRepository.GetBig3ItemsAsync(date, date));
         }
         catch (Exception ex)
         {

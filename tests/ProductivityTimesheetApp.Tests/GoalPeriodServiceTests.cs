@@ -1,3 +1,4 @@
+using ProductivityTimesheetApp.Infrastructure;
 using ProductivityTimesheetApp.Services;
 
 namespace ProductivityTimesheetApp.Tests;
@@ -32,5 +33,12 @@ public class GoalPeriodServiceTests
         // A leap-day birthday falls on 28 February in other years, and the periods still meet.
         AssertPeriod(GoalPeriodService.GetAgeYearPeriod(new DateTime(2000, 2, 29), 1), "2001-02-28", "2002-02-27");
         AssertPeriod(GoalPeriodService.GetAgeYearPeriod(new DateTime(2000, 2, 29), 4), "2004-02-29", "2005-02-27");
+    }
+
+    [Fact]
+    public void PeriodTextsShowASharedMonthAndYearOnce()
+    {
+        Assert.Equal("07 – 13 Dec 2026", DateFormats.Range(new DateTime(2026, 12, 7), new DateTime(2026, 12, 13)));
+        Assert.Equal("13 Dec 2026", DateFormats.Range(new DateTime(2026, 12, 13), new DateTime(2026, 12, 13)));
     }
 }

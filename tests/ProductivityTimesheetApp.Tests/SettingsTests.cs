@@ -27,8 +27,8 @@ public class SettingsTests
 
             Assert.Equal(["ActualTime", "Big3Completion", "PriorityTime", "WastedTime"], settings.DashboardKpisAdvanced);
             Assert.Equal(["TimeByCategory"], settings.DashboardSections);
-            // A selection never stored gets the first ids, up to its maximum.
-            Assert.Equal(StatsService.KpiIds.Take(5), settings.TimesheetStatsAdvanced!);
+            // A card selection never stored starts from its mode's default cards.
+            Assert.Equal(StatsService.DefaultKpis("Simple"), settings.TimesheetStatsSimple!);
         }
         finally
         {
