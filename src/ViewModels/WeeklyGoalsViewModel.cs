@@ -474,6 +474,7 @@ public sealed class WeeklyGoalsViewModel : ObservableObject
                 _selectedAge = CalculateCurrentAge(Birthday!.Value, DemoMode.Today);
             }
             RaiseYearlyModeProperties();
+            await LoadPeriodCoreAsync(SelectedHorizon, _periodAnchors[SelectedHorizon]);
             await LoadMatrixCoreAsync();
             switched = true;
         });
@@ -525,7 +526,7 @@ public sealed class WeeklyGoalsViewModel : ObservableObject
                 Position = goals.Count + 1
             };
             await _repository.AddAsync(goal);
-            await LoadMatrixCoreAsync();
+            await ReloadGoalsCoreAsync();
             added = true;
         });
         return added;
@@ -547,7 +548,7 @@ public sealed class WeeklyGoalsViewModel : ObservableObject
             goal.Description = description?.Trim() ?? string.Empty;
             goal.CategoryId = categoryId;
             await _repository.SaveAsync(goal);
-            await LoadMatrixCoreAsync();
+            await ReloadGoalsCoreAsync();
             saved = true;
         });
         return saved;
@@ -562,8 +563,7 @@ public sealed class WeeklyGoalsViewModel : ObservableObject
             goal.IsCompleted = isCompleted;
             goal.CompletedAtUtc = isCompleted ? DateTime.UtcNow : null;
             await _repository.SaveAsync(goal);
-            BuildMatrixRows();
-            await RefreshCurrentWeekSummaryCoreAsync();
+            await ReloadGoalsCoreAsync();
         });
     }
 
@@ -623,7 +623,7 @@ public sealed class WeeklyGoalsViewModel : ObservableObject
                 goals[position].Position = position + 1;
             }
             await _repository.UpdatePositionsAsync(goals);
-            BuildMatrixRows();
+            await ReloadGoalsCoreAsync();
         });
     }
 
@@ -704,8 +704,6 @@ public sealed class WeeklyGoalsViewModel : ObservableObject
             try
             {
                 await _repository.UpdatePositionsAsync(goals);
-                BuildMatrixRows();
-                await LoadOverviewCoreAsync();
             }
             catch
             {
@@ -719,6 +717,7 @@ public sealed class WeeklyGoalsViewModel : ObservableObject
                 await LoadOverviewCoreAsync();
                 throw;
             }
+            await ReloadGoalsCoreAsync();
         });
     }
 
@@ -836,6 +835,8 @@ public sealed class WeeklyGoalsViewModel : ObservableObject
             ApplyCategoryFilter();
             added = true;
             RaiseGoalSummaryProperties();
+            await LoadMatrixCoreAsync();
+            await LoadOverviewCoreAsync();
         });
         return added;
     }
@@ -859,8 +860,8 @@ public sealed class WeeklyGoalsViewModel : ObservableObject
             goal.Title = goal.Title.Trim();
             goal.Description = goal.Description.Trim();
             await _repository.SaveAsync(goal);
-            ApplyCategoryFilter();
             saved = true;
+            await ReloadGoalsCoreAsync();
         });
         return saved;
     }
@@ -881,6 +882,7 @@ public sealed class WeeklyGoalsViewModel : ObservableObject
         {
             await _repository.SaveAsync(goal);
             saved = true;
+            await ReloadGoalsCoreAsync();
         });
         if (!saved)
         {
@@ -964,6 +966,7 @@ public sealed class WeeklyGoalsViewModel : ObservableObject
                 ApplyCategoryFilter();
                 throw;
             }
+            await ReloadGoalsCoreAsync();
         });
     }
 
