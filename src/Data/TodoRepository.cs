@@ -288,6 +288,20 @@ VALUES
     public Task MoveToIndexAsync(TodoItem item, DateTime? targetDate, string targetListKey, int targetIndex)
         => MoveCoreAsync(item, targetDate?.Date, targetDate is null ? targetListKey : null, targetIndex);
 
+    /// <summary>
+    /// The item's place in its day or list, counted as MoveToIndexAsync counts it.
+    /// </summary>
+    public async Task<int> GetIndexAsync(TodoItem item)
+    {
+        await InitializeAsync();
+        await using var connection = new SqliteConnection(_connectionString);
+        await connection.OpenAsync();
+        await using var transaction = await connection.BeginTransactionAsync();
+        var date = item.AssignedDate?.Date;
+        var items = await GetItemsForGroupAsync(connection, transaction, date, date is null ? NormalizeListKey(item.ListKey) : null, 0);
+        return items.FindIndex(candidate => candidate.Id == item.Id);
+    }
+
     public async Task<bool> RecurrenceInstanceExistsAsync(string seriesId, DateTime date)
     {
         await InitializeAsync();

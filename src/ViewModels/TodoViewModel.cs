@@ -312,6 +312,7 @@ public sealed class TodoViewModel : ObservableObject
         // The snapshot is taken before the item is changed, so undo can put it back at its earlier
         // date, list and sort position.
         var before = Clone(item);
+        before.SortOrder = await _repository.GetIndexAsync(item);
         item.TodoListId = date is null ? ParseListId(listKey) : null;
         await _repository.MoveAsync(
             item,
@@ -332,6 +333,7 @@ public sealed class TodoViewModel : ObservableObject
     {
         ValidateRecurringMove(item, date);
         var before = Clone(item);
+        before.SortOrder = await _repository.GetIndexAsync(item);
         item.TodoListId = date is null ? ParseListId(listKey) : null;
         await _repository.MoveAsync(
             item,
@@ -453,8 +455,9 @@ public sealed class TodoViewModel : ObservableObject
     public async Task DeleteAsync(TodoItem item)
     {
         // The full snapshot keeps every field so undo can restore the row and then its original
-        // position.
+        // position, taken as its index in the group (a new to-do's SortOrder is int.MaxValue).
         var snapshot = Clone(item);
+        snapshot.SortOrder = await _repository.GetIndexAsync(item);
         if (_tweekSync is not null)
             await _tweekSync.DeleteLocalAsync(item);
         else
@@ -482,6 +485,7 @@ public sealed class TodoViewModel : ObservableObject
     public async Task MoveToTomorrowAsync(TodoItem item)
     {
         var before = Clone(item);
+        before.SortOrder = await _repository.GetIndexAsync(item);
         await _repository.MoveAsync(item, DemoMode.Today.AddDays(1));
         _tweekSync?.RequestSyncSoon();
         await LoadAsync();

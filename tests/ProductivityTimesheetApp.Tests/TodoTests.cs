@@ -58,7 +58,7 @@ public class TodoTests
 
         await model.UndoAsync();
 
-        Assert.Equal(["First", "Second"], Titles(model.Days[2].Items).Order());
+        Assert.Equal(["First", "Second"], Titles(model.Days[2].Items));
     }
 
     [Fact]
@@ -124,15 +124,17 @@ public class TodoTests
     {
         var (model, _) = await OpenAsync();
         await model.AddAsync("Call supplier", model.Days[0].Date);
+        await model.AddAsync("Pay invoice", model.Days[0].Date);
         await model.MoveAsync(model.Days[0].Items[0], model.Days[3].Date);
         Assert.Equal(["Call supplier"], Titles(model.Days[3].Items));
+        await model.UndoAsync();
+        Assert.Equal(["Call supplier", "Pay invoice"], Titles(model.Days[0].Items));
 
-        await model.MoveAsync(model.Days[3].Items[0], null, model.ProjectLists[1].Key);
-        Assert.Empty(model.Days[3].Items);
+        await model.MoveAsync(model.Days[0].Items[0], null, model.ProjectLists[1].Key);
         Assert.Equal(["Call supplier"], Titles(model.ProjectLists[1].Items));
 
         await model.UndoAsync();
-        Assert.Equal(["Call supplier"], Titles(model.Days[3].Items));
+        Assert.Equal(["Call supplier", "Pay invoice"], Titles(model.Days[0].Items));
         Assert.Empty(model.ProjectLists[1].Items);
     }
 
@@ -194,14 +196,16 @@ public class TodoTests
     }
 
     /// <summary>
-    /// Opens the to-dos as the program does: the timesheet table first, then the to-do view model.
+    /// Opens the to-dos as the program does: the timesheet table first, then the to-do view model
+    /// with its Tweek sync (not configured here).
     /// </summary>
     private static async Task<(TodoViewModel Model, TodoRepository Repository)> OpenAsync(string? path = null)
     {
         path ??= TestEnvironment.NewDatabasePath();
         await new TimesheetRepository(path).InitializeAsync();
         var repository = new TodoRepository(path);
-        var model = new TodoViewModel(repository, new AppSettingsService());
+        var settings = new AppSettingsService();
+        var model = new TodoViewModel(repository, settings, new TweekSyncService(repository, settings));
         await model.InitializeAsync();
         return (model, repository);
     }
