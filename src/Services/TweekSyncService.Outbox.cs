@@ -41,10 +41,11 @@ public sealed partial class TweekSyncService
                 await _api.DeleteTaskAsync(key, taskId, cancellationToken);
             else
                 await _api.DeleteSeriesAsync(key, taskId, cancellationToken);
-            // Every local row of a deleted series is confirmed gone, so later pulls ignore them.
+            // Every local row of a deleted series is confirmed gone, so later pulls ignore them;
+            // this includes the rows the pull of this same sync brought back or added.
             var deleted = (await _repository.GetSyncItemsAsync(calendarId, true)).Where(row =>
                 row.TweekTaskId is not null && (row.Id == entry.EntityId ||
-                (entry.Operation == "DeleteSeries" && row.IsDeleted && (row.TweekTaskId == taskId || row.TweekBaseTaskId == taskId))));
+                (entry.Operation == "DeleteSeries" && (row.TweekTaskId == taskId || row.TweekBaseTaskId == taskId))));
             foreach (var row in deleted)
                 await _repository.ConfirmRemoteDeleteAsync(row.Id, row.TweekTaskId!);
             return;

@@ -137,6 +137,19 @@ public sealed class TweekSyncTests : IAsyncLifetime
         Assert.Equal(0, await _repository.GetPendingOutboxCountAsync());
     }
 
+    [Fact]
+    public async Task ADeletedSeriesIsGoneOnBothSidesAfterOneSync()
+    {
+        var series = await _remote.CreateTaskAsync(Key, new TweekTaskWrite(_calendar, "Gym", false, _today, null, null, null, 2,
+            _today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)), default);
+        await _model.SyncWithTweekAsync();
+        await _model.DeleteSeriesAsync(_model.Days.Single(day => day.IsToday).Items.Single());
+        await _sync.SyncNowAsync();
+
+        Assert.Empty(await _repository.GetSyncItemsAsync(_calendar, false));
+        Assert.Null(await _remote.GetTaskAsync(Key, series.Id, default));
+    }
+
     private async Task ExecuteAsync(string sql)
     {
         await using var connection = new SqliteConnection($"Data Source={_path}");
