@@ -169,7 +169,8 @@ public partial class TodoView : UserControl
     }
 
     /// <summary>
-    /// Calls the same RemoveProjectListAsync as delete, with no confirmation.
+    /// Offered only on Tweek lists, which RemoveProjectListAsync archives, so nothing is lost and
+    /// there is no confirmation.
     /// </summary>
     private async void HideProjectListMenu_Click(object sender, RoutedEventArgs e)
     {
