@@ -476,6 +476,7 @@ public sealed class WeeklyGoalsViewModel : ObservableObject
             RaiseYearlyModeProperties();
             await LoadPeriodCoreAsync(SelectedHorizon, _periodAnchors[SelectedHorizon]);
             await LoadMatrixCoreAsync();
+            await LoadOverviewCoreAsync();
             switched = true;
         });
         return switched;
