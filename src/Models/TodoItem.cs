@@ -148,7 +148,18 @@ public sealed class TodoItem : ObservableObject
 
     public string? TweekTaskId { get; set; }
     public string? TweekCalendarId { get; set; }
-    public string? TweekColorId { get; set; }
+    private string? _tweekColorId;
+    public string? TweekColorId
+    {
+        get => _tweekColorId;
+        set
+        {
+            if (SetProperty(ref _tweekColorId, value))
+            {
+                OnPropertyChanged(nameof(HasTweekColor));
+            }
+        }
+    }
 
     /// <summary>
     /// Default grey is used until a planner colour is assigned.

@@ -248,10 +248,10 @@ public sealed class TodoViewModel : ObservableObject
             "Date" when customDate is not null => await _repository.GetDayAsync(customDate.Value),
             _ => await _repository.GetDayAsync(reference)
         };
-        // The version is checked only once, after the first await. A newer refresh that starts
-        // during GetListsAsync below is not detected by this check.
+        // The version is checked after each await, so a newer refresh that starts meanwhile wins.
         if (version != _splitLoadVersion) return;
         var lists = await _repository.GetListsAsync();
+        if (version != _splitLoadVersion) return;
         var visibleListIds = lists.Select(list => list.Id).ToHashSet();
         SplitItems.Clear();
         foreach (var item in items.Where(item =>
@@ -484,6 +484,7 @@ public sealed class TodoViewModel : ObservableObject
 
     public async Task MoveToTomorrowAsync(TodoItem item)
     {
+        ValidateRecurringMove(item, DemoMode.Today.AddDays(1));
         var before = Clone(item);
         before.SortOrder = await _repository.GetIndexAsync(item);
         await _repository.MoveAsync(item, DemoMode.Today.AddDays(1));
@@ -497,7 +498,7 @@ public sealed class TodoViewModel : ObservableObject
         var yesterday = await _repository.GetDayAsync(DemoMode.Today.AddDays(-1));
         // Items are moved in SortOrder order, which keeps their relative order when they are
         // appended to today.
-        var items = yesterday.Where(item => !item.IsCompleted).OrderBy(item => item.SortOrder).ToList();
+        var items = yesterday.Where(CanCarryOver).OrderBy(item => item.SortOrder).ToList();
         if (items.Count == 0)
         {
             return;
@@ -636,9 +637,15 @@ public sealed class TodoViewModel : ObservableObject
     private async Task RefreshCarryOverAsync()
     {
         var yesterday = await _repository.GetDayAsync(DemoMode.Today.AddDays(-1));
-        YesterdayUnfinishedCount = yesterday.Count(item => !item.IsCompleted);
+        YesterdayUnfinishedCount = yesterday.Count(CanCarryOver);
         OnPropertyChanged(nameof(YesterdayUnfinishedText));
     }
+
+    /// <summary>
+    /// Unfinished and free to change its date: an occurrence of a Tweek series keeps its day, as
+    /// ValidateRecurringMove requires.
+    /// </summary>
+    private static bool CanCarryOver(TodoItem item) => !item.IsCompleted && !(item.IsTweekRecurring && item.IsTweekOccurrence);
 
     private async Task RestorePositionAsync(TodoItem current, TodoItem before)
     {

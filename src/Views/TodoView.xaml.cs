@@ -111,14 +111,19 @@ public partial class TodoView : UserControl
                 Equals(entry.ToolTip, "Enter to add; Esc to clear") &&
                 !string.IsNullOrWhiteSpace(entry.Text))
             .Select(entry => (
+                Box: entry,
                 Text: entry.Text,
                 Day: ((FrameworkElement)entry).Tag as DateTime?,
                 ProjectListKey: ((FrameworkElement)entry).Tag is TodoProjectList list
                     ? list.Key : null))
             .ToList();
 
+        // Each box is cleared once its task is added, so a later sync does not add it again.
         foreach (var entry in entries)
+        {
             await Model.AddAsync(entry.Text, entry.Day, entry.ProjectListKey);
+            entry.Box.Clear();
+        }
     }
 
     /// <summary>
@@ -154,18 +159,21 @@ public partial class TodoView : UserControl
     private async void DeleteProjectListMenu_Click(object sender, RoutedEventArgs e)
     {
         if ((sender as MenuItem)?.DataContext is not TodoProjectList list || Model == null) return;
-        var taskCount = await Model.GetProjectListTaskCountAsync(list);
-        // Empty lists are deleted without asking. The confirmation only appears when tasks would
-        // be lost. With a count of 1 the message reads "1 contained task"; with 3 it reads "3
-        // contained tasks".
-        if (taskCount > 0)
+        await RunAsync(async () =>
         {
-            var owner = Window.GetWindow(this);
-            if (!ConfirmDialogWindow.Show(owner, "Delete list?",
-                $"'{list.Title}' and its {taskCount} contained task{(taskCount == 1 ? string.Empty : "s")} will be permanently deleted.",
-                "Delete", "Cancel")) return;
-        }
-        await RunAsync(() => Model.RemoveProjectListAsync(list));
+            var taskCount = await Model.GetProjectListTaskCountAsync(list);
+            // Empty lists are deleted without asking. The confirmation only appears when tasks
+            // would be lost. With a count of 1 the message reads "1 contained task"; with 3 it
+            // reads "3 contained tasks".
+            if (taskCount > 0)
+            {
+                var owner = Window.GetWindow(this);
+                if (!ConfirmDialogWindow.Show(owner, "Delete list?",
+                    $"'{list.Title}' and its {taskCount} contained task{(taskCount == 1 ? string.Empty : "s")} will be permanently deleted.",
+                    "Delete", "Cancel")) return;
+            }
+            await Model.RemoveProjectListAsync(list);
+        });
     }
 
     /// <summary>

@@ -50,7 +50,7 @@ public class TodoTests
     [Fact]
     public async Task ADeletedTodoComesBackWithUndo()
     {
-        var (model, _) = await OpenAsync();
+        var (model, repository) = await OpenAsync();
         await model.AddAsync("First", model.Days[2].Date);
         await model.AddAsync("Second", model.Days[2].Date);
         await model.DeleteAsync(model.Days[2].Items[0]);
@@ -59,6 +59,17 @@ public class TodoTests
         await model.UndoAsync();
 
         Assert.Equal(["First", "Second"], Titles(model.Days[2].Items));
+
+        // A synced occurrence of a Tweek series comes back still linked to its series.
+        var occurrence = new TodoItem { Title = "Stand-up", AssignedDate = model.Days[2].Date, RecurrenceType = "Daily", RecurrenceAuthority = "Tweek", TweekBaseTaskId = "base-1", IsTweekOccurrence = true };
+        await repository.SaveAsync(occurrence);
+        await repository.SetSyncedAsync(occurrence.Id, "task-1", "calendar", "fingerprint");
+        await model.LoadAsync();
+        await model.DeleteAsync(model.Days[2].Items.Single(item => item.Title == "Stand-up"));
+        await model.UndoAsync();
+
+        var restored = await repository.GetByIdAsync(occurrence.Id);
+        Assert.Equal(("Tweek", "base-1", true), (restored!.RecurrenceAuthority, restored.TweekBaseTaskId, restored.IsTweekOccurrence));
     }
 
     [Fact]
@@ -69,13 +80,19 @@ public class TodoTests
         await repository.SaveAsync(new TodoItem { Title = "Done yesterday", AssignedDate = today.AddDays(-1), IsCompleted = true });
         await repository.SaveAsync(new TodoItem { Title = "Left over", AssignedDate = today.AddDays(-1) });
         await repository.SaveAsync(new TodoItem { Title = "Later", AssignedDate = today });
+        // An occurrence of a Tweek series keeps its date.
+        await repository.SaveAsync(new TodoItem { Title = "Stand-up", AssignedDate = today.AddDays(-1), RecurrenceType = "Daily", RecurrenceAuthority = "Tweek", IsTweekOccurrence = true });
+        var occurrence = new TodoItem { Title = "Review", AssignedDate = today, RecurrenceType = "Daily", RecurrenceAuthority = "Tweek", IsTweekOccurrence = true };
+        await repository.SaveAsync(occurrence);
 
         await model.MoveYesterdayUnfinishedToTodayAsync();
         await model.MoveToTomorrowAsync((await repository.GetDayAsync(today)).Single(item => item.Title == "Later"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => model.MoveToTomorrowAsync(occurrence));
 
-        Assert.Equal(["Left over"], Titles(await repository.GetDayAsync(today)));
+        Assert.Equal(["Review", "Left over"], Titles(await repository.GetDayAsync(today)));
         Assert.Equal(["Later"], Titles(await repository.GetDayAsync(today.AddDays(1))));
-        Assert.Equal(["Done yesterday"], Titles(await repository.GetDayAsync(today.AddDays(-1))));
+        Assert.Equal(["Done yesterday", "Stand-up"], Titles(await repository.GetDayAsync(today.AddDays(-1))));
+        Assert.False(model.HasYesterdayUnfinished);
     }
 
     [Fact]
@@ -117,6 +134,16 @@ public class TodoTests
         await repository.QueueOperationAsync(synced.Id, "task-1", "Update");
         Assert.Equal(1, await repository.GetPendingOutboxCountAsync());
         Assert.Empty(await repository.GetReadyOutboxAsync());
+
+        // Deleting a series from an occurrence with nothing queued drops the series update
+        // queued for another occurrence.
+        var first = new TodoItem { Title = "Stand-up", AssignedDate = DemoMode.Today, RecurrenceAuthority = "Tweek", TweekBaseTaskId = "base-1" };
+        var second = new TodoItem { Title = "Stand-up", AssignedDate = DemoMode.Today.AddDays(1), RecurrenceAuthority = "Tweek", TweekBaseTaskId = "base-1", TweekCalendarId = "calendar" };
+        await repository.SaveAsync(first);
+        await repository.SaveAsync(second);
+        await repository.QueueOperationAsync(first.Id, "base-1", "UpdateSeries");
+        await repository.MarkSeriesDeletedAsync(second);
+        Assert.Equal(["DeleteSeries"], (await repository.GetReadyOutboxAsync()).Select(entry => entry.Operation));
     }
 
     [Fact]
@@ -166,6 +193,30 @@ public class TodoTests
         await model.MoveAsync(items[2], items[0].AssignedDate, items[0].ListKey, items[0].Id, false);
 
         Assert.Equal(["C", "A", "B"], Titles(model.Days[4].Items));
+
+        // Undo puts C back at the index it left within the same day.
+        items = model.Days[4].Items;
+        await model.MoveAsync(items[0], items[2].AssignedDate, items[2].ListKey, items[2].Id, true);
+        Assert.Equal(["A", "B", "C"], Titles(model.Days[4].Items));
+        await model.UndoAsync();
+        Assert.Equal(["C", "A", "B"], Titles(model.Days[4].Items));
+    }
+
+    [Fact]
+    public async Task AMoveByIndexCountsOnlyTheTodosShown()
+    {
+        var (model, repository) = await OpenAsync();
+        var day = model.Days[5].Date;
+        var deleted = new TodoItem { Title = "Deleted", AssignedDate = day, TweekTaskId = "task-1" };
+        await repository.SaveAsync(deleted);
+        await repository.SetSyncedAsync(deleted.Id, "task-1", "calendar", "fingerprint");
+        await repository.SoftDeleteForSyncAsync(deleted);
+        await model.AddAsync("A", day);
+        await model.AddAsync("B", day);
+
+        await repository.MoveToIndexAsync(model.Days[5].Items[1], day, 1);
+
+        Assert.Equal(["A", "B"], Titles(await repository.GetDayAsync(day)));
     }
 
     [Fact]
