@@ -18,9 +18,10 @@ public static class CalendarWeekService
         var offset = (7 + (int)monthStart.DayOfWeek - (int)firstDayOfWeek) % 7;
         var firstVisibleDay = monthStart.AddDays(-offset);
 
-        // Six rows always cover any month, since 31 days plus up to 6 leading days fit in 42.
+        // Six rows always cover any month, since 31 days plus up to 6 leading days fit in 42. Each
+        // row is labelled by its fourth day, whose ISO week holds at least four of the row's days.
         return Enumerable.Range(0, 6)
-            .Select(row => Format(firstVisibleDay.AddDays(row * 7)))
+            .Select(row => Format(firstVisibleDay.AddDays(row * 7 + 3)))
             .ToArray();
     }
 

@@ -1136,7 +1136,7 @@ public sealed class WeeklyPerformanceReportService
     {
         // Positive values get an explicit "+", negative values already carry "-", and zero shows
         // as "0". For example, 1.5 gives "+1.5" and -0.25 gives "-0.25".
-        return value > 0 ? $"+{value:0.##}" : value.ToString("0.##", CultureInfo.InvariantCulture);
+        return value > 0 ? $"+{value:0.##}" : value.ToString("0.##");
     }
 
     private static double ToHours(int slotCount)

@@ -816,6 +816,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         {
             visibleSlot.PlannedActivity = source.PlannedActivity;
             visibleSlot.ActualActivity = source.ActualActivity;
+            visibleSlot.Project = source.Project;
             visibleSlot.Category = source.Category;
             visibleSlot.EnergyLevel = source.EnergyLevel;
             visibleSlot.Status = source.Status;
@@ -1425,10 +1426,18 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     /// <summary>
     /// The current slot can come from the repository when another day is selected, so it is not
-    /// among Slots. Its edits are autosaved through this separate handler.
+    /// among Slots. Its edits are autosaved through this separate handler, and a PlannedActivity
+    /// edit is marked Manual as in SlotOnPropertyChanged.
     /// </summary>
     private void CurrentSlotOnPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
+        if (!_suspendAutosave &&
+            e.PropertyName == nameof(TimesheetSlot.PlannedActivity) &&
+            sender is TimesheetSlot manuallyPlannedSlot)
+        {
+            MarkManualPlannedActivity(manuallyPlannedSlot);
+        }
+
         if (e.PropertyName is nameof(TimesheetSlot.PlannedActivity)
             or nameof(TimesheetSlot.ActualActivity)
             or nameof(TimesheetSlot.Project)

@@ -36,6 +36,15 @@ public class GoalPeriodServiceTests
     }
 
     [Fact]
+    public void MonthRowsAreLabelledWithTheWeekOfMostOfTheirDays()
+    {
+        // March 2026 starts on a Sunday: the Sunday-first row of 1-7 March holds the Sunday of W9
+        // and Monday to Saturday of W10.
+        Assert.Equal(["W10", "W11", "W12", "W13", "W14", "W15"], CalendarWeekService.GetMonthRowLabels(new DateTime(2026, 3, 15), DayOfWeek.Sunday));
+        Assert.Equal(["W9", "W10", "W11", "W12", "W13", "W14"], CalendarWeekService.GetMonthRowLabels(new DateTime(2026, 3, 15)));
+    }
+
+    [Fact]
     public void PeriodTextsShowASharedMonthAndYearOnce()
     {
         Assert.Equal("07 – 13 Dec 2026", DateFormats.Range(new DateTime(2026, 12, 7), new DateTime(2026, 12, 13)));
