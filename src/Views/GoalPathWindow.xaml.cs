@@ -42,7 +42,7 @@ public partial class GoalPathWindow : Window
         BreadcrumbPanel.Children.Clear();
         var byId = _allGoals.Where(goal => goal.Id.HasValue).ToDictionary(goal => goal.Id!.Value);
         var path = new List<Goal>();
-        var visited = new HashSet<long>();
+        var visited = new HashSet<long> { _currentGoal!.Id!.Value };
         Goal? cursor = _currentGoal;
         // The depth cap is a second guard against long or cyclic chains; past 16 goals the oldest
         // ancestors are simply not shown.
@@ -51,9 +51,9 @@ public partial class GoalPathWindow : Window
             path.Add(cursor);
             if (!cursor.ParentGoalId.HasValue) break;
             var parentId = cursor.ParentGoalId.Value;
-            // Stops on a repeated parent id so a cycle in ParentGoalId links cannot loop forever,
-            // and stops when the parent is not among the loaded goals, leaving the path rooted at
-            // the last goal found.
+            // Stops on a repeated parent id, the current goal's included, so a cycle in
+            // ParentGoalId links neither loops forever nor shows a goal twice, and stops when the
+            // parent is not among the loaded goals, leaving the path rooted at the last goal found.
             if (!visited.Add(parentId) || !byId.TryGetValue(parentId, out cursor)) break;
         }
         // The walk collects goal-to-root, so it is reversed to show root first and the current

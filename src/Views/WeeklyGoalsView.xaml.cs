@@ -157,6 +157,8 @@ public partial class WeeklyGoalsView : UserControl
     // Goal cards may be dragged anywhere except over interactive controls.
     private void GoalCard_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
+        // A new press ends any earlier drag, whose mouse-up the drag loop may have consumed.
+        _suppressGoalCardClick = false;
         if (sender is not Border { DataContext: Goal }) return;
         if (e.OriginalSource is not DependencyObject source) return;
         // Presses on checkboxes, buttons or text boxes inside a card do not start a drag, and any
@@ -492,7 +494,8 @@ public partial class WeeklyGoalsView : UserControl
 
     private async void OverviewGoalCard_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
-        // Only the first mouse-up after a drag is swallowed; the flag is reset here.
+        // Only the first mouse-up after a drag is swallowed; the flag is reset here and at the
+        // next press, since the drag loop may consume that mouse-up.
         if (_suppressGoalCardClick)
         {
             _suppressGoalCardClick = false;
