@@ -142,7 +142,8 @@ public sealed class DailyFocusRepository : IDailyFocusRepository
                     SELECT FocusDate
                     FROM DailyFocusDays
                     WHERE FocusDate BETWEEN @startDate AND @endDate
-                      AND (TRIM(Gratitude) <> '' OR TRIM(EveningReflection) <> '')
+                      AND (TRIM(Gratitude, char(9) || char(10) || char(13) || ' ') <> ''
+                        OR TRIM(EveningReflection, char(9) || char(10) || char(13) || ' ') <> '')
                     UNION
                     SELECT FocusDate
                     FROM DailyFocusBig3Items

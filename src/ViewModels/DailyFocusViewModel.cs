@@ -363,6 +363,12 @@ public sealed class DailyFocusViewModel : ObservableObject, IDisposable
 
             JournalDay = day;
         }
+        catch (Exception ex)
+        {
+            // The date setter does not await this load, so its error is logged here, as a failed
+            // save is.
+            App.LogStartupException("Daily Focus journal load failed", ex);
+        }
         finally
         {
             // Only the latest load clears the busy flag, so an overtaken load does not hide the

@@ -106,9 +106,10 @@ public partial class JournalExportWindow : System.Windows.Window
                 : string.Empty;
             SuccessText.Text = $"{days.Count} day(s) exported.{completionText}";
             SuccessPanel.Visibility = System.Windows.Visibility.Visible;
-            // Keeps the summary visible briefly before DialogResult closes the window.
+            // Keeps the summary visible briefly before DialogResult closes the window. A window the
+            // user closed meanwhile is left alone: DialogResult would throw there.
             await Task.Delay(1400);
-            DialogResult = true;
+            if (IsVisible) DialogResult = true;
         }
         catch (Exception ex)
         {
