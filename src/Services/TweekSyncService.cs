@@ -167,30 +167,30 @@ public sealed partial class TweekSyncService : IDisposable
         var lists = await _repository.GetListsAsync(true);
         var listMap = lists.ToDictionary(list => list.Id);
         var items = await _repository.GetSyncItemsAsync(calendarId, false);
-        foreach (var x in items)
+        foreach (var item in items)
         {
             // Recurring items owned locally are skipped unless they are waiting for their
             // recurrence to be pushed. This keeps the series rule from being sent on every sync.
-            if (x.IsRecurring && string.Equals(x.RecurrenceAuthority, "Local", StringComparison.OrdinalIgnoreCase) &&
-                !string.Equals(x.SyncState, "RecurrencePending", StringComparison.Ordinal))
+            if (item.IsRecurring && string.Equals(item.RecurrenceAuthority, "Local", StringComparison.OrdinalIgnoreCase) &&
+                !string.Equals(item.SyncState, "RecurrencePending", StringComparison.Ordinal))
                 continue;
-            var remoteListId = x.TodoListId != null && listMap.TryGetValue(x.TodoListId.Value, out var list)
+            var remoteListId = item.TodoListId != null && listMap.TryGetValue(item.TodoListId.Value, out var list)
                 ? list.TweekListId : null;
             // An undated item can only live in a list, so it is skipped without a mapped remote
             // list. Recurring items need a date as their series start.
-            if (x.AssignedDate == null && (x.IsRecurring || string.IsNullOrWhiteSpace(remoteListId))) continue;
+            if (item.AssignedDate == null && (item.IsRecurring || string.IsNullOrWhiteSpace(remoteListId))) continue;
             // New items are created remotely only if they fall in the sync date range or belong to
             // a synced list.
-            if (string.IsNullOrWhiteSpace(x.TweekTaskId) && !IsNewTaskInSyncScope(x, remoteListId, range)) continue;
+            if (string.IsNullOrWhiteSpace(item.TweekTaskId) && !IsNewTaskInSyncScope(item, remoteListId, range)) continue;
             // This must match the field order and normalisation used for remote tasks in
             // PullRemoteAsync. Any mismatch would queue an update on every sync.
-            var fp = Fingerprint(x.Title, x.AssignedDate, x.IsCompleted, x.AdditionalInfo, x.TweekColorId,
-                remoteListId, x.IsRecurring ? RecurrenceToFrequency(x.RecurrenceType) : null,
-                x.IsRecurring ? x.AssignedDate : null);
-            if (string.IsNullOrWhiteSpace(x.TweekTaskId))
-                await _repository.QueueOperationAsync(x.Id, null, "Create");
-            else if (!string.Equals(fp, x.RemoteFingerprint, StringComparison.Ordinal))
-                await _repository.QueueOperationAsync(x.Id, x.TweekTaskId, x.IsTweekOccurrence ? "UpdateOccurrence" : x.IsRecurring || !string.IsNullOrWhiteSpace(x.TweekBaseTaskId) ? "UpdateSeries" : "Update");
+            var fingerprint = Fingerprint(item.Title, item.AssignedDate, item.IsCompleted, item.AdditionalInfo, item.TweekColorId,
+                remoteListId, item.IsRecurring ? RecurrenceToFrequency(item.RecurrenceType) : null,
+                item.IsRecurring ? item.AssignedDate : null);
+            if (string.IsNullOrWhiteSpace(item.TweekTaskId))
+                await _repository.QueueOperationAsync(item.Id, null, "Create");
+            else if (!string.Equals(fingerprint, item.RemoteFingerprint, StringComparison.Ordinal))
+                await _repository.QueueOperationAsync(item.Id, item.TweekTaskId, item.IsTweekOccurrence ? "UpdateOccurrence" : item.IsRecurring || !string.IsNullOrWhiteSpace(item.TweekBaseTaskId) ? "UpdateSeries" : "Update");
         }
     }
 
@@ -204,9 +204,9 @@ public sealed partial class TweekSyncService : IDisposable
         var pullComplete = initial.IsComplete;
         // A second fetch of the newest-created tasks catches recent tasks the range query may not
         // return. Both results feed the same completeness flag.
-        var last = await _api.GetTasksPageAsync(apiKey, calendarId, true, cancellationToken: cancellationToken);
-        allRemote.AddRange(last.Tasks);
-        pullComplete &= last.IsComplete;
+        var newest = await _api.GetTasksPageAsync(apiKey, calendarId, true, cancellationToken: cancellationToken);
+        allRemote.AddRange(newest.Tasks);
+        pullComplete &= newest.IsComplete;
         // A date range and create-time descending fallback can both see the same task.
         // Keep the first remote snapshot and ignore the duplicate without failing the whole pull.
         allRemote = allRemote
@@ -362,7 +362,7 @@ public sealed partial class TweekSyncService : IDisposable
     /// Recurrence names map to the remote frequency codes. An unknown name gives null, meaning not
     /// recurring.
     /// </summary>
-    private static int? RecurrenceToFrequency(string? r) => r switch
+    private static int? RecurrenceToFrequency(string? recurrenceType) => recurrenceType switch
     {
         "Daily" => 1,
         "Weekly" => 2,
