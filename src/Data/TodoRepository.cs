@@ -109,15 +109,15 @@ CREATE INDEX IF NOT EXISTS IX_TodoItems_AssignedDate ON TodoItems (AssignedDate,
             // non-null columns here carry DEFAULT values.
             foreach (var (name, type) in new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase){["TodoListId"]="INTEGER NULL",["TweekTaskId"]="TEXT NULL",["TweekCalendarId"]="TEXT NULL",["TweekColorId"]="TEXT NULL",["LastSyncedAtUtc"]="TEXT NULL",["RemoteFingerprint"]="TEXT NULL",["SyncState"]="TEXT NULL",["LastSyncError"]="TEXT NULL",["IsDeleted"]="INTEGER NOT NULL DEFAULT 0",["DeletedAtUtc"]="TEXT NULL",["RecurrenceAuthority"]="TEXT NOT NULL DEFAULT 'Local'",["TweekBaseTaskId"]="TEXT NULL",["IsTweekOccurrence"]="INTEGER NOT NULL DEFAULT 0",["IsTweekVirtual"]="INTEGER NOT NULL DEFAULT 0"}) if (!existingColumns.Contains(name)) { await using var migration = connection.CreateCommand(); migration.CommandText = $"ALTER TABLE TodoItems ADD COLUMN {name} {type}"; await migration.ExecuteNonQueryAsync(); }
             await MigrateLegacyListsAsync(connection, todoListsAlreadyExisted);
-            await using var migrateSync = connection.CreateCommand();
+            await using var createIndexes = connection.CreateCommand();
             // These indexes run after the column loop because they use columns that older
             // databases only get from the ALTER TABLE statements above. SQLite treats NULLs as
             // distinct in unique indexes, so the full index still allows any number of local rows
             // with no TweekTaskId.
-            migrateSync.CommandText = @"CREATE INDEX IF NOT EXISTS IX_TodoItems_TodoListId ON TodoItems (TodoListId, SortOrder);
+            createIndexes.CommandText = @"CREATE INDEX IF NOT EXISTS IX_TodoItems_TodoListId ON TodoItems (TodoListId, SortOrder);
 CREATE UNIQUE INDEX IF NOT EXISTS UX_TodoItems_TweekTask ON TodoItems (TweekCalendarId, TweekTaskId) WHERE TweekTaskId IS NOT NULL;
 CREATE UNIQUE INDEX IF NOT EXISTS UX_TodoItems_TweekTaskFull ON TodoItems (TweekCalendarId, TweekTaskId);";
-            await migrateSync.ExecuteNonQueryAsync();
+            await createIndexes.ExecuteNonQueryAsync();
             _initialized = true;
         }
         finally
@@ -130,8 +130,7 @@ CREATE UNIQUE INDEX IF NOT EXISTS UX_TodoItems_TweekTaskFull ON TodoItems (Tweek
         await using var command = connection.CreateCommand();
         command.CommandText = "SELECT COUNT(1) FROM sqlite_master WHERE type='table' AND name=@name";
         command.Parameters.AddWithValue("@name", tableName);
-        var result = await command.ExecuteScalarAsync();
-        return Convert.ToInt64(result, CultureInfo.InvariantCulture) > 0;
+        return Convert.ToInt64(await command.ExecuteScalarAsync(), CultureInfo.InvariantCulture) > 0;
     }
     private static async Task MigrateLegacyListsAsync(SqliteConnection connection, bool todoListsAlreadyExisted)
     {
@@ -311,8 +310,7 @@ VALUES
         command.CommandText = "SELECT COUNT(1) FROM TodoItems WHERE RecurrenceSeriesId=@series AND AssignedDate=@date";
         command.Parameters.AddWithValue("@series", seriesId);
         command.Parameters.AddWithValue("@date", date.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-        var count = await command.ExecuteScalarAsync();
-        return Convert.ToInt64(count) > 0;
+        return Convert.ToInt64(await command.ExecuteScalarAsync()) > 0;
     }
 
     /// <summary>
@@ -583,7 +581,7 @@ WHERE ScheduledDate IS NOT NULL AND ScheduledTime IS NOT NULL
             // If the item was created locally and is deleted before it ever reached the service,
             // nothing is sent. The queued Create and the row itself are removed in the same
             // transaction.
-            if(existingOperation=="Create" && operation=="Delete") { await using var removeSeriesWrites=connection.CreateCommand(); removeSeriesWrites.Transaction=transaction; removeSeriesWrites.CommandText="DELETE FROM TodoSyncOutbox WHERE EntityType='TodoItem' AND EntityId=@entity; DELETE FROM TodoItems WHERE Id=@id"; removeSeriesWrites.Parameters.AddWithValue("@entity",entityId.ToString(CultureInfo.InvariantCulture)); removeSeriesWrites.Parameters.AddWithValue("@id",entityId); await removeSeriesWrites.ExecuteNonQueryAsync(); return; }
+            if(existingOperation=="Create" && operation=="Delete") { await using var discardCreate=connection.CreateCommand(); discardCreate.Transaction=transaction; discardCreate.CommandText="DELETE FROM TodoSyncOutbox WHERE EntityType='TodoItem' AND EntityId=@entity; DELETE FROM TodoItems WHERE Id=@id"; discardCreate.Parameters.AddWithValue("@entity",entityId.ToString(CultureInfo.InvariantCulture)); discardCreate.Parameters.AddWithValue("@id",entityId); await discardCreate.ExecuteNonQueryAsync(); return; }
             // Reusing the existing row resets the retry state and the created time. A Delete waits
             // 8 seconds before it is ready, which leaves a short window where a restore can still
             // cancel it through RestoreAfterSyncDeleteAsync.
@@ -591,7 +589,7 @@ WHERE ScheduledDate IS NOT NULL AND ScheduledTime IS NOT NULL
         }
         // An item with no remote id and nothing queued has no remote copy to delete, so the row is
         // removed at once and no outbox entry is made.
-        if(operation=="Delete" && string.IsNullOrWhiteSpace(tweekTaskId)) { await using var existing=connection.CreateCommand(); existing.Transaction=transaction; existing.CommandText="DELETE FROM TodoItems WHERE Id=@id"; existing.Parameters.AddWithValue("@id",entityId); await existing.ExecuteNonQueryAsync(); return; }
+        if(operation=="Delete" && string.IsNullOrWhiteSpace(tweekTaskId)) { await using var delete=connection.CreateCommand(); delete.Transaction=transaction; delete.CommandText="DELETE FROM TodoItems WHERE Id=@id"; delete.Parameters.AddWithValue("@id",entityId); await delete.ExecuteNonQueryAsync(); return; }
         await using var insert=connection.CreateCommand(); insert.Transaction=transaction; insert.CommandText="INSERT INTO TodoSyncOutbox (EntityType,EntityId,TweekTaskId,Operation,CreatedAtUtc,NextAttemptAtUtc,RetryCount) VALUES ('TodoItem',@entity,@tweek,@operation,@now,@next,0)"; insert.Parameters.AddWithValue("@entity",entityId.ToString(CultureInfo.InvariantCulture)); insert.Parameters.AddWithValue("@tweek",tweekTaskId??(object)DBNull.Value); insert.Parameters.AddWithValue("@operation",operation); insert.Parameters.AddWithValue("@now",DateTime.UtcNow.ToString("O",CultureInfo.InvariantCulture)); insert.Parameters.AddWithValue("@next",operation=="Delete"?DateTime.UtcNow.AddSeconds(8).ToString("O",CultureInfo.InvariantCulture):DBNull.Value); await insert.ExecuteNonQueryAsync(); }
     /// <summary>
     /// Items with a remote id are soft-deleted, and a tombstone is kept for 30 days so the next
@@ -635,7 +633,7 @@ VALUES (@title,@date,@done,2147483647,@now,@now,@note,@recurrence,@series,@listK
 ON CONFLICT(TweekCalendarId,TweekTaskId) DO UPDATE SET Title=@title,AssignedDate=@date,IsCompleted=@done,AdditionalInfo=@note,RecurrenceType=@recurrence,RecurrenceSeriesId=@series,ListKey=@listKey,TodoListId=@listId,TweekColorId=@color,LastSyncedAtUtc=@now,RemoteFingerprint=@fingerprint,SyncState='Synced',LastSyncError=NULL,IsDeleted=0,DeletedAtUtc=NULL,RecurrenceAuthority=@authority,TweekBaseTaskId=@baseTask,IsTweekOccurrence=@occurrence,IsTweekVirtual=@virtual";
         // A base task with no RecurringTodoId is its own series id. Any virtual item, or any item
         // with a RecurringTodoId, is marked as an occurrence.
-        command.Parameters.AddWithValue("@title",remote.Text); command.Parameters.AddWithValue("@date",(object?)remote.Date?.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture)??DBNull.Value); command.Parameters.AddWithValue("@done",remote.Done==true?1:0); command.Parameters.AddWithValue("@note",(object?)remote.Note??DBNull.Value); command.Parameters.AddWithValue("@listId",todoListId.HasValue?todoListId.Value:DBNull.Value); command.Parameters.AddWithValue("@listKey",(object?)(remote.Date.HasValue||!todoListId.HasValue?DBNull.Value:$"List:{todoListId.Value}")); command.Parameters.AddWithValue("@task",remote.Id); command.Parameters.AddWithValue("@calendar",remote.CalendarId); command.Parameters.AddWithValue("@color",(object?)remote.ColorId??DBNull.Value); command.Parameters.AddWithValue("@now",now); command.Parameters.AddWithValue("@fingerprint",fingerprint); var recurringId=remote.RecurringTodoId??(remote.IsBase==true?remote.Id:null); command.Parameters.AddWithValue("@recurrence",TweekFrequencyToRecurrence(remote.Frequency)); command.Parameters.AddWithValue("@series",(object?)recurringId??DBNull.Value); command.Parameters.AddWithValue("@authority",remote.IsRecurring?"Tweek":"Local"); command.Parameters.AddWithValue("@baseTask",(object?)recurringId??DBNull.Value); command.Parameters.AddWithValue("@occurrence",remote.IsVirtual==true||!string.IsNullOrWhiteSpace(remote.RecurringTodoId)?1:0); command.Parameters.AddWithValue("@virtual",remote.IsVirtual==true?1:0);
+        command.Parameters.AddWithValue("@title",remote.Text); command.Parameters.AddWithValue("@date",(object?)remote.Date?.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture)??DBNull.Value); command.Parameters.AddWithValue("@done",remote.Done==true?1:0); command.Parameters.AddWithValue("@note",(object?)remote.Note??DBNull.Value); command.Parameters.AddWithValue("@listId",todoListId.HasValue?todoListId.Value:DBNull.Value); command.Parameters.AddWithValue("@listKey",remote.Date.HasValue||!todoListId.HasValue?DBNull.Value:$"List:{todoListId.Value}"); command.Parameters.AddWithValue("@task",remote.Id); command.Parameters.AddWithValue("@calendar",remote.CalendarId); command.Parameters.AddWithValue("@color",(object?)remote.ColorId??DBNull.Value); command.Parameters.AddWithValue("@now",now); command.Parameters.AddWithValue("@fingerprint",fingerprint); var recurringId=remote.RecurringTodoId??(remote.IsBase==true?remote.Id:null); command.Parameters.AddWithValue("@recurrence",TweekFrequencyToRecurrence(remote.Frequency)); command.Parameters.AddWithValue("@series",(object?)recurringId??DBNull.Value); command.Parameters.AddWithValue("@authority",remote.IsRecurring?"Tweek":"Local"); command.Parameters.AddWithValue("@baseTask",(object?)recurringId??DBNull.Value); command.Parameters.AddWithValue("@occurrence",remote.IsVirtual==true||!string.IsNullOrWhiteSpace(remote.RecurringTodoId)?1:0); command.Parameters.AddWithValue("@virtual",remote.IsVirtual==true?1:0);
         await command.ExecuteNonQueryAsync();
     }
     /// <summary>
@@ -653,7 +651,7 @@ ON CONFLICT(TweekCalendarId,TweekTaskId) DO UPDATE SET Title=@title,AssignedDate
     /// </summary>
     public async Task ConfirmRemoteDeleteAsync(long localId,string taskId) { var now=DateTime.UtcNow; await InitializeAsync(); await using var connection=new SqliteConnection(_connectionString); await connection.OpenAsync(); await using var transaction=await connection.BeginTransactionAsync(); await using var delete=connection.CreateCommand(); delete.Transaction=(SqliteTransaction)transaction; delete.CommandText="DELETE FROM TodoItems WHERE Id=@id AND TweekTaskId=@task AND TweekTaskId IS NOT NULL"; delete.Parameters.AddWithValue("@id",localId); delete.Parameters.AddWithValue("@task",taskId); if(await delete.ExecuteNonQueryAsync()==0) { await transaction.RollbackAsync(); return; } await using var cleanup=connection.CreateCommand(); cleanup.Transaction=(SqliteTransaction)transaction; cleanup.CommandText="INSERT INTO TodoSyncTombstones (TweekTaskId,DeletedLocallyAtUtc,RemoteDeleteConfirmedAtUtc,ExpiresAtUtc) VALUES (@task,@now,@now,@expires) ON CONFLICT(TweekTaskId) DO UPDATE SET RemoteDeleteConfirmedAtUtc=@now,ExpiresAtUtc=@expires; DELETE FROM TodoSyncOutbox WHERE EntityType='TodoItem' AND EntityId=@entity"; cleanup.Parameters.AddWithValue("@now",now.ToString("O",CultureInfo.InvariantCulture)); cleanup.Parameters.AddWithValue("@expires",now.AddDays(30).ToString("O",CultureInfo.InvariantCulture)); cleanup.Parameters.AddWithValue("@task",taskId); cleanup.Parameters.AddWithValue("@entity",localId.ToString(CultureInfo.InvariantCulture)); await cleanup.ExecuteNonQueryAsync(); await transaction.CommitAsync(); }
     private static void NormalizePlacement(TodoItem item) { if(item.AssignedDate.HasValue) { item.TodoListId=null; item.ListKey=null; } else if(item.TodoListId.HasValue) item.ListKey=$"List:{item.TodoListId.Value}"; }
-    public async Task<bool> HasActiveTombstoneAsync(string taskId) { await InitializeAsync(); await using var connection=new SqliteConnection(_connectionString); await connection.OpenAsync(); await using var command=connection.CreateCommand(); command.CommandText="SELECT COUNT(1) FROM TodoSyncTombstones WHERE TweekTaskId=@task AND ExpiresAtUtc>@now"; command.Parameters.AddWithValue("@task",taskId); command.Parameters.AddWithValue("@now",DateTime.UtcNow.ToString("O",CultureInfo.InvariantCulture)); var result=await command.ExecuteScalarAsync(); return Convert.ToInt64(result,CultureInfo.InvariantCulture)>0; }
+    public async Task<bool> HasActiveTombstoneAsync(string taskId) { await InitializeAsync(); await using var connection=new SqliteConnection(_connectionString); await connection.OpenAsync(); await using var command=connection.CreateCommand(); command.CommandText="SELECT COUNT(1) FROM TodoSyncTombstones WHERE TweekTaskId=@task AND ExpiresAtUtc>@now"; command.Parameters.AddWithValue("@task",taskId); command.Parameters.AddWithValue("@now",DateTime.UtcNow.ToString("O",CultureInfo.InvariantCulture)); return Convert.ToInt64(await command.ExecuteScalarAsync(),CultureInfo.InvariantCulture)>0; }
     public Task CleanupTombstonesAsync() => ExecuteAsync("DELETE FROM TodoSyncTombstones WHERE ExpiresAtUtc<=@now",("@now",DateTime.UtcNow.ToString("O",CultureInfo.InvariantCulture)));
     private async Task ExecuteAsync(string sql, params (string name, object value)[] parameters) { await InitializeAsync(); await using var connection=new SqliteConnection(_connectionString); await connection.OpenAsync(); await using var command=connection.CreateCommand(); command.CommandText=sql; foreach(var parameter in parameters) command.Parameters.AddWithValue(parameter.name,parameter.value); await command.ExecuteNonQueryAsync(); }
     private async Task<int> ExecuteCountAsync(string sql, params (string name, object value)[] parameters) { await InitializeAsync(); await using var connection=new SqliteConnection(_connectionString); await connection.OpenAsync(); await using var command=connection.CreateCommand(); command.CommandText=sql; foreach(var parameter in parameters) command.Parameters.AddWithValue(parameter.name,parameter.value); return await command.ExecuteNonQueryAsync(); }
