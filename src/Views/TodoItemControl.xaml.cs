@@ -81,7 +81,7 @@ public partial class TodoItemControl : UserControl
         // Disarmed before DoDragDrop because that call blocks until the drop ends; leaving it
         // armed would start a second drag on the next move with the button down.
         _dragArmed = false;
-        DragDrop.DoDragDrop(this, new DataObject("ProductivityTimesheet.TodoItem", Item), DragDropEffects.Copy | DragDropEffects.Move);
+        DragDrop.DoDragDrop(this, new DataObject(TodoViewModel.DragFormat, Item), DragDropEffects.Copy | DragDropEffects.Move);
     }
 
     void Item_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -174,8 +174,8 @@ public partial class TodoItemControl : UserControl
 
     void Item_DragOver(object sender, DragEventArgs e)
     {
-        if (!e.Data.GetDataPresent("ProductivityTimesheet.TodoItem")
-            || e.Data.GetData("ProductivityTimesheet.TodoItem") is not TodoItem source
+        if (!e.Data.GetDataPresent(TodoViewModel.DragFormat)
+            || e.Data.GetData(TodoViewModel.DragFormat) is not TodoItem source
             || Item == null
             || ReferenceEquals(source, Item))
         {
@@ -207,7 +207,7 @@ public partial class TodoItemControl : UserControl
         e.Handled = true;
 
         if (Model == null || Item == null
-            || e.Data.GetData("ProductivityTimesheet.TodoItem") is not TodoItem source)
+            || e.Data.GetData(TodoViewModel.DragFormat) is not TodoItem source)
             return;
 
         if (ReferenceEquals(source, Item))
@@ -284,11 +284,11 @@ public partial class TodoItemControl : UserControl
         color.Items.Add(noColor);
         // Colours are deduplicated by Id, keeping the first, so a repeated Id appears only once in
         // the submenu.
-        var strategyColors = Model.TweekColors
+        var distinctColors = Model.TweekColors
             .GroupBy(value => value.Id)
             .Select(group => group.First());
 
-        foreach (var value in strategyColors)
+        foreach (var value in distinctColors)
         {
             var colorItem = new MenuItem
             {

@@ -113,8 +113,8 @@ public partial class TodoView : UserControl
             .Select(entry => (
                 Box: entry,
                 Text: entry.Text,
-                Day: ((FrameworkElement)entry).Tag as DateTime?,
-                ProjectListKey: ((FrameworkElement)entry).Tag is TodoProjectList list
+                Day: entry.Tag as DateTime?,
+                ProjectListKey: entry.Tag is TodoProjectList list
                     ? list.Key : null))
             .ToList();
 
@@ -249,21 +249,21 @@ public partial class TodoView : UserControl
 
     private void Day_DragOver(object sender, DragEventArgs e)
     {
-        e.Effects = e.Data.GetDataPresent("ProductivityTimesheet.TodoItem") ? DragDropEffects.Move : DragDropEffects.None;
+        e.Effects = e.Data.GetDataPresent(TodoViewModel.DragFormat) ? DragDropEffects.Move : DragDropEffects.None;
         e.Handled = true;
     }
 
     private async void Day_Drop(object sender, DragEventArgs e)
     {
         e.Handled = true;
-        if (Model == null || e.Data.GetData("ProductivityTimesheet.TodoItem") is not TodoItem item) return;
+        if (Model == null || e.Data.GetData(TodoViewModel.DragFormat) is not TodoItem item) return;
         var date = (sender as FrameworkElement)?.DataContext is TodoDay day ? day.Date : default(DateTime?);
         await RunAsync(() => Model.MoveAsync(item, date));
     }
 
     private void ProjectList_DragOver(object sender, DragEventArgs e)
     {
-        e.Effects = e.Data.GetDataPresent("ProductivityTimesheet.TodoItem") ? DragDropEffects.Move : DragDropEffects.None;
+        e.Effects = e.Data.GetDataPresent(TodoViewModel.DragFormat) ? DragDropEffects.Move : DragDropEffects.None;
         e.Handled = true;
     }
 
@@ -271,7 +271,7 @@ public partial class TodoView : UserControl
     {
         e.Handled = true;
         if (Model == null ||
-            e.Data.GetData("ProductivityTimesheet.TodoItem") is not TodoItem item ||
+            e.Data.GetData(TodoViewModel.DragFormat) is not TodoItem item ||
             (sender as FrameworkElement)?.DataContext is not TodoProjectList list)
             return;
         // A null day together with a list key moves the item into that project list.
