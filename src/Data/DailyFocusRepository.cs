@@ -344,9 +344,9 @@ public sealed class DailyFocusRepository : IDailyFocusRepository
         foreach (var item in day.Big3Items)
         {
             item.UpdatedAtUtc = now;
-            await using var dayCommand = connection.CreateCommand();
-            dayCommand.Transaction = (SqliteTransaction)transaction;
-            dayCommand.CommandText =
+            await using var itemCommand = connection.CreateCommand();
+            itemCommand.Transaction = (SqliteTransaction)transaction;
+            itemCommand.CommandText =
                 """
                 INSERT INTO DailyFocusBig3Items (
                     FocusDate, Position, Text, IsCompleted, CompletedAtUtc, UpdatedAtUtc)
@@ -358,13 +358,13 @@ public sealed class DailyFocusRepository : IDailyFocusRepository
                     CompletedAtUtc = excluded.CompletedAtUtc,
                     UpdatedAtUtc = excluded.UpdatedAtUtc;
                 """;
-            dayCommand.Parameters.AddWithValue("@focusDate", SlotTime.FormatDate(day.FocusDate));
-            dayCommand.Parameters.AddWithValue("@position", item.Position);
-            dayCommand.Parameters.AddWithValue("@text", item.Text);
-            dayCommand.Parameters.AddWithValue("@isCompleted", item.IsCompleted ? 1 : 0);
-            dayCommand.Parameters.AddWithValue("@completedAtUtc", (object?)FormatDateTime(item.CompletedAtUtc) ?? DBNull.Value);
-            dayCommand.Parameters.AddWithValue("@updatedAtUtc", (object?)FormatDateTime(item.UpdatedAtUtc) ?? DBNull.Value);
-            await dayCommand.ExecuteNonQueryAsync();
+            itemCommand.Parameters.AddWithValue("@focusDate", SlotTime.FormatDate(day.FocusDate));
+            itemCommand.Parameters.AddWithValue("@position", item.Position);
+            itemCommand.Parameters.AddWithValue("@text", item.Text);
+            itemCommand.Parameters.AddWithValue("@isCompleted", item.IsCompleted ? 1 : 0);
+            itemCommand.Parameters.AddWithValue("@completedAtUtc", (object?)FormatDateTime(item.CompletedAtUtc) ?? DBNull.Value);
+            itemCommand.Parameters.AddWithValue("@updatedAtUtc", (object?)FormatDateTime(item.UpdatedAtUtc) ?? DBNull.Value);
+            await itemCommand.ExecuteNonQueryAsync();
 
             // The Id is read back by its unique key instead of last_insert_rowid, because the
             // upsert's update branch leaves last_insert_rowid unchanged.

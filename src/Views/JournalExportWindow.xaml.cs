@@ -19,8 +19,7 @@ public partial class JournalExportWindow : System.Windows.Window
         InitializeComponent();
         _repository = repository;
         // The custom pickers start on this month, matching the default "This Month" selection.
-        var today = DemoMode.Today;
-        var thisMonth = GetMonthRange(today);
+        var thisMonth = GetMonthRange(DemoMode.Today);
         FromDatePicker.SelectedDate = thisMonth.start;
         ToDatePicker.SelectedDate = thisMonth.end;
     }
