@@ -350,8 +350,7 @@ public sealed class GoalRepository : IGoalRepository
         await using var command = connection.CreateCommand();
         command.CommandText = "SELECT COUNT(*) FROM Goals WHERE ParentGoalId = @parentGoalId;";
         command.Parameters.AddWithValue("@parentGoalId", parentGoalId);
-        var result = await command.ExecuteScalarAsync();
-        return Convert.ToInt32(result);
+        return Convert.ToInt32(await command.ExecuteScalarAsync());
     }
 
     /// <summary>
@@ -758,9 +757,9 @@ public sealed class GoalRepository : IGoalRepository
             """;
         if (Convert.ToInt32(await tableCommand.ExecuteScalarAsync()) > 0)
         {
-            await using (var markerCommand = connection.CreateCommand())
+            await using (var copyCommand = connection.CreateCommand())
             {
-                markerCommand.Transaction = transaction;
+                copyCommand.Transaction = transaction;
                 // Every moved goal goes into the "Other" category. The name match follows the
                 // column's NOCASE collation. If no category has that name, the join yields no rows
                 // and the mismatch check below throws. The end date is the start date plus 6 days,
@@ -768,7 +767,7 @@ public sealed class GoalRepository : IGoalRepository
                 // LegacyWeeklyGoalId, so a rerun overwrites the copied fields of rows already
                 // moved instead of duplicating them. CategoryId and ParentGoalId are not in the
                 // update list, so they keep whatever they hold.
-                markerCommand.CommandText = """
+                copyCommand.CommandText = """
                     INSERT INTO Goals (
                         Horizon, Title, Description, CategoryId, ParentGoalId, PeriodStartDate,
                         PeriodEndDate, YearlyPeriodMode, YearlyPeriodValue, TargetDate, Position,
@@ -792,7 +791,7 @@ public sealed class GoalRepository : IGoalRepository
                         CreatedAtUtc = excluded.CreatedAtUtc,
                         UpdatedAtUtc = excluded.UpdatedAtUtc;
                     """;
-                await markerCommand.ExecuteNonQueryAsync();
+                await copyCommand.ExecuteNonQueryAsync();
 
                 // Every legacy row must have a Goals row with equal values. Nullable columns are
                 // compared with IS NOT so that NULL against NULL counts as equal. A missing
@@ -889,8 +888,7 @@ public sealed class GoalRepository : IGoalRepository
         await using var command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText = sql;
-        var result = await command.ExecuteScalarAsync();
-        return Convert.ToInt32(result);
+        return Convert.ToInt32(await command.ExecuteScalarAsync());
     }
 
     /// <summary>

@@ -1305,8 +1305,8 @@ public sealed class WeeklyGoalsViewModel : ObservableObject
                 : 0;
             // This count scans all goals once for each goal, so the cost grows with the square of
             // the goal count.
-            goal.CompletedChildGoalCount = goal.Id is long completedGoalId
-                ? all.Count(child => child.ParentGoalId == completedGoalId && child.IsCompleted)
+            goal.CompletedChildGoalCount = goal.Id is long parentId
+                ? all.Count(child => child.ParentGoalId == parentId && child.IsCompleted)
                 : 0;
         }
     }
@@ -1322,12 +1322,12 @@ public sealed class WeeklyGoalsViewModel : ObservableObject
         // completed this week.
         List<Goal> all = [.. allGoals.Where(goal => !string.IsNullOrWhiteSpace(goal.Title))];
         await PopulateGoalMetadataAsync(all);
-        List<Goal> selectedPeriods = GoalHierarchyService.OrderedHorizons
+        List<Goal> selectedPeriodGoals = GoalHierarchyService.OrderedHorizons
             .SelectMany(horizon => _matrixGoals[horizon])
             .DistinctBy(goal => goal.Id)
             .ToList();
-        await PopulateGoalMetadataAsync(selectedPeriods);
-        _overviewSource = selectedPeriods;
+        await PopulateGoalMetadataAsync(selectedPeriodGoals);
+        _overviewSource = selectedPeriodGoals;
         GoalPeriod week = GoalPeriodService.GetWeeklyPeriod(DemoMode.Today);
         ActiveGoalCount = _overviewSource.Count(goal => !goal.IsCompleted);
         // Completion times are stored in UTC and converted to the local date before comparing with
