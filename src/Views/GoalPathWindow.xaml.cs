@@ -97,8 +97,8 @@ public partial class GoalPathWindow : Window
             var columnItems = group.OrderBy(goal => goal.IsCompleted).ThenBy(goal => goal.Position).ThenBy(goal => goal.Title).ToList();
             var column = new StackPanel { Width = 230, Margin = new Thickness(0, 0, 16, 16) };
             column.Children.Add(new TextBlock { Text = GoalHierarchyService.GetDisplayName(group.Key).ToUpperInvariant(), Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(116, 123, 132)), FontSize = 10, FontWeight = FontWeights.SemiBold, Margin = new Thickness(2, 0, 0, 7) });
-            var categoryProgress = new ProgressBar { Height = 4, Maximum = 100, Value = columnItems.Count == 0 ? 0 : columnItems.Count(goal => goal.IsCompleted) * 100.0 / columnItems.Count, Foreground = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(GoalHierarchyService.GetColor(group.Key))), Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(32, 37, 42)), Margin = new Thickness(0, 0, 0, 10) };
-            column.Children.Add(categoryProgress);
+            var columnProgress = new ProgressBar { Height = 4, Maximum = 100, Value = columnItems.Count == 0 ? 0 : columnItems.Count(goal => goal.IsCompleted) * 100.0 / columnItems.Count, Foreground = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(GoalHierarchyService.GetColor(group.Key))), Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(32, 37, 42)), Margin = new Thickness(0, 0, 0, 10) };
+            column.Children.Add(columnProgress);
             foreach (var goal in columnItems)
             {
                 var item = new Border { Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(21, 25, 29)), BorderBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(39, 44, 50)), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(10), Margin = new Thickness(0, 0, 0, 6), Opacity = goal.IsCompleted ? 0.5 : 1 };
@@ -185,7 +185,7 @@ public partial class GoalPathWindow : Window
         if (_currentGoal?.Id is not long parentId) return;
         // Only horizons ranked below the current goal's horizon may be chosen. An empty list means
         // the goal is at the lowest horizon.
-        var options = new[] { GoalHorizon.Weekly, GoalHorizon.Monthly, GoalHorizon.Quarterly, GoalHorizon.Yearly, GoalHorizon.ThreeYear, GoalHorizon.FiveYear, GoalHorizon.TenYear }
+        var options = GoalHierarchyService.OrderedHorizons
             .Where(horizon => GoalHierarchyService.GetRank(horizon) < GoalHierarchyService.GetRank(_currentGoal.Horizon)).ToList();
         if (options.Count == 0) { MessageBox.Show(this, "Weekly goals are the shortest goal horizon and cannot contain subgoals.", "Add subgoal", MessageBoxButton.OK, MessageBoxImage.Information); return; }
         try
