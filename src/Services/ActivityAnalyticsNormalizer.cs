@@ -75,12 +75,12 @@ public static class ActivityAnalyticsNormalizer
 
         // Keys produced by BuildKey are never empty and have no empty tokens, so taking the first
         // character is in range.
-        var leadGruparA = string.Equals(
+        var sameFirstLetter = string.Equals(
             leftTokens[0][..1],
             rightTokens[0][..1],
             StringComparison.Ordinal);
 
-        if (!leadGruparA)
+        if (!sameFirstLetter)
         {
             return false;
         }

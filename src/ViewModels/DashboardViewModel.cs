@@ -29,10 +29,10 @@ public sealed class DashboardViewModel : ObservableObject
         _dailyFocusRepository = new DailyFocusRepository(repository.DatabasePath);
         _settingsService = settingsService;
         _selectedDateRange = settingsService.Current.DashboardDefaultView;
-        var d = DemoMode.Today;
+        var today = DemoMode.Today;
         // The custom range defaults to the first of the current month through today.
-        _customStartDate = new DateTime(d.Year, d.Month, 1);
-        _customEndDate = d;
+        _customStartDate = new DateTime(today.Year, today.Month, 1);
+        _customEndDate = today;
         _refreshCommand = new AsyncRelayCommand(LoadAsync);
     }
 
@@ -164,7 +164,7 @@ public sealed class DashboardViewModel : ObservableObject
             KpiCards.Clear();
             foreach (var card in StatsService.Cards(kpiIds, snapshot, 4))
             {
-                KpiCards.Add(big3Unavailable && card.Id == "Big3Completion"
+                KpiCards.Add(big3Unavailable && card.Id == StatsService.Big3Completion
                     ? card with { Value = "—", Detail = "Big 3 unavailable" }
                     : card);
             }
@@ -176,7 +176,7 @@ public sealed class DashboardViewModel : ObservableObject
                 // case-sensitive.
                 if (StatsService.SectionIds.Contains(id, StringComparer.Ordinal))
                 {
-                    InsightSections.Add(big3Unavailable && id == "Big3History"
+                    InsightSections.Add(big3Unavailable && id == StatsService.Big3Section
                         ? new StatSection(id, "Big 3 History", [new StatRow("Big 3 unavailable", "—", 0, false)])
                         : StatsService.Section(id, snapshot));
                 }
