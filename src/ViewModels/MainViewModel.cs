@@ -1774,14 +1774,14 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         var stats = StatsService.Calculate(Slots, _statsBig3Items);
         var settings = _settingsService.Current;
         // Any view mode other than "Simple" uses the advanced card set.
-        var view = string.Equals(settings.TimesheetViewMode, "Simple", StringComparison.OrdinalIgnoreCase)
+        var cardIds = string.Equals(settings.TimesheetViewMode, "Simple", StringComparison.OrdinalIgnoreCase)
             ? settings.TimesheetStatsSimple
             : settings.TimesheetStatsAdvanced;
 
         TimesheetStats.Clear();
-        foreach (var card in StatsService.Cards(view, stats))
+        foreach (var card in StatsService.Cards(cardIds, stats))
         {
-            TimesheetStats.Add(_statsBig3Unavailable && card.Id == "Big3Completion"
+            TimesheetStats.Add(_statsBig3Unavailable && card.Id == StatsService.Big3Completion
                 ? card with { Value = "—", Detail = "Big 3 unavailable" }
                 : card);
         }
